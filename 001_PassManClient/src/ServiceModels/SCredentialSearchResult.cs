@@ -1,0 +1,9 @@
+using System;
+
+namespace PassMan.Client.ServiceModels {
+  public class SCredentialSearchResult {
+    public Guid Id {
+      get; set;
+    }
+  }
+}
