@@ -196,7 +196,7 @@ namespace PassMan.Client {
     /// </summary>
     private void CheckConnectionRefused(WebException ex) {
       if (ex.InnerException != null) {
-        if (ex.InnerException is SocketException sex && sex.ErrorCode == 10061) {
+        if ((ex.InnerException as SocketException ?? ex.InnerException.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionRefused) {
           throw new UnableToConnectException(ex.Message, ex);
         }
       }
