@@ -52,7 +52,7 @@ namespace PasswordServerPlugin
         {
             get
             {
-                return this.PermanentlyDeleteRadioButton.Checked ? DeletionType.PermanentlyDelete : DeletionType.Archive;
+                return this.PermanentlyDeleteRadioButton.Checked ? DeletionType.Delete : DeletionType.Archive;
             }
         }
 

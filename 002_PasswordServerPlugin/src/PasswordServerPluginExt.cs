@@ -87,9 +87,9 @@ namespace PasswordServerPlugin
         /// The Keepass client identifier needs to be the same one referenced in Pleasant Password Server.
         /// Both PasswordServer KeePass and KeePass plugins need to use the same ID, do not change without propagating the change.
         /// </summary>
-        private const string KeePassClientIdentifier = "{YOUR-KEEPASS-CLIENT-ID}";
+        private const string KeePassClientIdentifier = "{00000000-0000-0000-0000-000000000000}";
 
-        private const int ServiceDefaultPort = 10001;
+        internal const int ServiceDefaultPort = 10001;
         private const int MaxRequestBodySize = 26206208;
         internal const string RedirectUri = "kp4pps://callback";
         internal const string IpcEventName = "kp4pps";
@@ -245,6 +245,7 @@ namespace PasswordServerPlugin
             log.Info("Pleasant PasswordServer Plugin Initializing...");
 
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            Directory.CreateDirectory(Path.Combine(appData, PleasantKeePassFolder));
             _fileManager = new PasswordServerFileManager(
                                                             appData + "/keepass/OfflineConfig.bin",
                                                             appData + "/keepass/CacheFile.kdbx",
@@ -261,6 +262,7 @@ namespace PasswordServerPlugin
             MainForm.RefreshClicked += HandleRefreshClicked;
             MainForm.EditPermissionsClicked += HandleGoToAdminSite;
             MainForm.CheckUsernamePassword += HandleCheckUsernamePassword;
+            MainForm.QuickSearchInitiated += HandleSearch;
 
             MainForm.EntryEditDialogLoad += HandlePreEntryEdit;                    // called before reading and dialog utilization
             MainForm.EntryEditDialogPostLoad += HandlePostEntryEdit;            // called after dialog closure
@@ -297,7 +299,7 @@ namespace PasswordServerPlugin
 
             PassServerButton = new ToolStripMenuItem("Password Server");
             PassServerButton.DropDownItems.Add("Change Password...", null, HandleChangePassword);
-            PassServerButton.DropDownItems.Add("Go to Admin Website", null, HandleGoToAdminSite);
+            PassServerButton.DropDownItems.Add(GoToAdminSite, null, HandleGoToAdminSite);
             CacheButton = PassServerButton.DropDownItems.Add("Clear Offline Cache", null, HandleClearCache);
             PassServerButton.DropDownItems.Add("About Server", null, HandleAboutServer);
 
@@ -3007,6 +3009,7 @@ namespace PasswordServerPlugin
                 string macAddress = nics.FirstOrDefault()?.GetPhysicalAddress().ToString();
 
 
+                _clientCertificate = PasswordServerClientConfiguration.Load().ClientCertThumbprint;
                 _client = new PassManClient(
                     KeePassClientIdentifier,
                     macAddress,
@@ -3460,6 +3463,7 @@ namespace PasswordServerPlugin
                     {
                         Server = _serverName,
                         UserName = _userName,
+                        ClientCertificateThumbprint = existingConfig.ClientCertThumbprint,
                         IsServerEditable = newConfig,
                         IsAdvancedOptionsVisible = newConfig,
                         IsWorkOfflineVisible = _isOfflinePermitted & cachedKeepassDbIsValid,
@@ -3540,6 +3544,7 @@ namespace PasswordServerPlugin
                     // Web client links and the history path are built on this URL. They stay empty
                     // until the first successful online login.
                     _adminSiteRootUrl = _client.ServerUrl;
+                    ServerBaseUrl = new UriBuilder(_client.ServerUrl);
 
                     RestCallWrapper(() =>
                         config = _client.GetClientConfiguration("KeePass")

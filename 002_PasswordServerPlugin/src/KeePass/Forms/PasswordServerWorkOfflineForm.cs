@@ -291,7 +291,7 @@ namespace KeePass.Forms
             lblInstructions.Name = "lblInstructions";
             lblInstructions.Size = new System.Drawing.Size(432, 50);
             lblInstructions.TabIndex = 7;
-            pictureBox1.Image = Resources.icon_32x32;
+            pictureBox1.Image = global::PasswordServerPlugin.Properties.Resources.icon_32x32;
             pictureBox1.Location = new System.Drawing.Point(25, 14);
             pictureBox1.Margin = new System.Windows.Forms.Padding(4);
             pictureBox1.Name = "pictureBox1";
