@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace PluginTests
+{
+    /// <summary>Marks a test. Each test runs in its own process with its own HOME.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public class TestAttribute : Attribute
+    {
+    }
+
+    public static class Runner
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 2 && args[0] == "--one")
+                return RunOne(args[1]);
+
+            var names = typeof(Runner).Assembly.GetTypes()
+                .SelectMany(t => t.GetMethods().Where(m => m.IsDefined(typeof(TestAttribute))).Select(m => t.Name + "." + m.Name))
+                .Where(n => args.Length == 0 || args.Any(n.Contains))
+                .OrderBy(n => n).ToList();
+            int passed = 0, failed = 0;
+            foreach (var name in names)
+            {
+                var home = Path.Combine(Path.GetTempPath(), "plugintests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(home);
+                var psi = new ProcessStartInfo("mono", "--debug \"" + typeof(Runner).Assembly.Location + "\" --one " + name)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                };
+                psi.EnvironmentVariables["HOME"] = home;
+                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+                psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+                psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
+                var output = new System.Text.StringBuilder();
+                var watch = Stopwatch.StartNew();
+                using (var p = new Process { StartInfo = psi })
+                {
+                    p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                    p.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                    p.Start();
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
+                    var exited = p.WaitForExit(240000);
+                    if (!exited)
+                    {
+                        p.Kill();
+                        output.AppendLine("timed out");
+                    }
+                    else
+                    {
+                        p.WaitForExit();
+                    }
+                    var ok = exited && p.ExitCode == 0;
+                    if (ok) passed++; else failed++;
+                    Console.WriteLine("{0} {1} ({2:0.0}s)", ok ? "PASS" : "FAIL", name, watch.Elapsed.TotalSeconds);
+                    if (!ok)
+                        Console.WriteLine(output.ToString());
+                }
+            }
+            Console.WriteLine("{0} passed, {1} failed", passed, failed);
+            return failed == 0 ? 0 : 1;
+        }
+
+        private static int RunOne(string name)
+        {
+            var parts = name.Split('.');
+            var type = typeof(Runner).Assembly.GetTypes().Single(t => t.Name == parts[0]);
+            var instance = Activator.CreateInstance(type);
+            var code = 0;
+            try
+            {
+                type.GetMethod(parts[1]).Invoke(instance, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.WriteLine(e.InnerException);
+                try
+                {
+                    Console.WriteLine("Open windows:\n" + (instance as Session)?.Describe());
+                }
+                catch (Exception)
+                {
+                }
+                code = 1;
+            }
+            finally
+            {
+                (instance as IDisposable)?.Dispose();
+            }
+            Console.Out.Flush();
+            Environment.Exit(code);
+            return code;
+        }
+    }
+}

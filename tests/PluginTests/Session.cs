@@ -1,0 +1,206 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Windows.Forms;
+using KeePass.Forms;
+using KeePassLib;
+
+namespace PluginTests
+{
+    /// <summary>
+    /// One test's world: the server stand-in on a free loopback port with its own copy of the data file,
+    /// and the host stand-in started in this process on its own UI thread, as a user starts it.
+    /// </summary>
+    public class Session : IDisposable
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+        public string ServerUrl;
+        public string DataFile;
+        private Process _server;
+        private Control _marshal;
+
+        private static string FindRepoRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "PassMan.slnx")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the server stand-in; <paramref name="edit"/> may change its data first.</summary>
+        public void StartServer(Action<JsonNode> edit = null, string scheme = "http", int port = 0)
+        {
+            if (DataFile == null)
+            {
+                var data = JsonNode.Parse(File.ReadAllText(Path.Combine(RepoRoot, "stubs/PasswordServer/data.json")));
+                edit?.Invoke(data);
+                DataFile = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(DataFile, data.ToJsonString());
+            }
+            port = port == 0 ? FreePort() : port;
+            ServerUrl = scheme + "://127.0.0.1:" + port + "/";
+            var dll = Path.Combine(RepoRoot, "stubs/PasswordServer/bin/Debug/net10.0/PasswordServer.dll");
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --urls " + ServerUrl.TrimEnd('/') + " --data \"" + DataFile + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            _server = Process.Start(psi);
+            _server.OutputDataReceived += (s, e) => { };
+            _server.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.WriteLine("server: " + e.Data); };
+            _server.BeginOutputReadLine();
+            _server.BeginErrorReadLine();
+            WaitUntil(() =>
+            {
+                try
+                {
+                    using (var c = new TcpClient("127.0.0.1", port)) return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, "the server to listen", 30000);
+        }
+
+        public void StopServer()
+        {
+            if (_server != null && !_server.HasExited)
+            {
+                _server.Kill();
+                _server.WaitForExit();
+            }
+        }
+
+        /// <summary>Starts the host's start program on an STA thread, as the user starts it.</summary>
+        public void StartHost(params string[] args)
+        {
+            var ready = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                _marshal = new Control();
+                _marshal.CreateControl();
+                ready.Set();
+                KeePass.Program.Main(args);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            ready.WaitOne();
+        }
+
+        public static MainForm Main => KeePass.Program.MainForm;
+
+        /// <summary>Runs on the UI thread and waits for the result.</summary>
+        public T Ui<T>(Func<T> f) => (T)_marshal.Invoke(f);
+
+        public void Ui(Action a) => _marshal.Invoke(a);
+
+        /// <summary>Queues on the UI thread without waiting, for actions that open modal dialogs.</summary>
+        public void Post(Action a) => _marshal.BeginInvoke(a);
+
+        public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 30000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                    throw new TimeoutException("Waited in vain for " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Waits for a visible form whose type name (or Name) is given.</summary>
+        public Form WaitForm(string name, int timeoutMs = 30000)
+        {
+            Form found = null;
+            WaitUntil(() => (found = Ui(() => Application.OpenForms.Cast<Form>()
+                .LastOrDefault(f => f.Visible && (f.GetType().Name == name || f.Name == name)))) != null, name, timeoutMs);
+            return found;
+        }
+
+        public bool IsOpen(string name) => Ui(() => Application.OpenForms.Cast<Form>()
+            .Any(f => f.Visible && (f.GetType().Name == name || f.Name == name)));
+
+        public static Control Find(Control parent, string name) =>
+            parent.Controls.Find(name, true).FirstOrDefault() ?? throw new InvalidOperationException("No control " + name + " in " + parent.Name);
+
+        public void SetText(Form form, string control, string text) => Ui(() => Find(form, control).Text = text);
+
+        public void Click(Form form, string button) => Post(() => ((Button)Find(form, button)).PerformClick());
+
+        /// <summary>Waits for a message box and returns its text.</summary>
+        public string WaitMessageBox(int timeoutMs = 30000)
+        {
+            var box = WaitForm("MessageBoxForm", timeoutMs);
+            return Ui(() => (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+        }
+
+        /// <summary>Answers the open message box with the button of the given result.</summary>
+        public string AnswerMessageBox(DialogResult answer = DialogResult.OK, int timeoutMs = 30000)
+        {
+            var text = WaitMessageBox(timeoutMs);
+            var box = WaitForm("MessageBoxForm");
+            Post(() =>
+            {
+                var buttons = (Button[])box.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                buttons.First(b => b != null && b.DialogResult == answer).PerformClick();
+            });
+            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
+            return text;
+        }
+
+        /// <summary>Signs in on the login form through the browser's Basic prompt.</summary>
+        public void SignIn(string user, string password, bool typeServer = true)
+        {
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            if (typeServer)
+            {
+                SetText(login, "txtServer", ServerUrl);
+                Click(login, "btnContinue");
+            }
+            var prompt = WaitForm("BasicAuthPrompt");
+            SetText(prompt, "txtUserName", user);
+            SetText(prompt, "txtPassword", password);
+            Click(prompt, "btnOK");
+        }
+
+        public PwDatabase Db => Ui(() => Main.DocumentManager.ActiveDocument?.Database);
+
+        /// <summary>Waits until the main window shows the server's tree.</summary>
+        public PwGroup WaitForTree()
+        {
+            WaitUntil(() => Ui(() => Main.Visible && Db != null && Db.RootGroup.Groups.UCount > 0), "the server tree");
+            return Db.RootGroup;
+        }
+
+        public PwGroup Group(string name) => Ui(() => Db.RootGroup.GetGroups(true).First(g => g.Name == name));
+
+        public PwEntry Entry(string title) => Ui(() => Db.RootGroup.GetEntries(true).First(e => e.Strings.Get(PwDefs.TitleField).ReadString() == title));
+
+        /// <summary>The open windows, for a failed test's output.</summary>
+        public string Describe() => _marshal == null ? "" : string.Join("\n", Ui(() => Application.OpenForms.Cast<Form>()
+            .Select(f => f.GetType().Name + " '" + f.Text + "' " + (f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) ?? "")).ToList()));
+
+        public virtual void Dispose()
+        {
+            StopServer();
+        }
+    }
+}

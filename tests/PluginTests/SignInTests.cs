@@ -1,0 +1,32 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using KeePassLib;
+using PasswordServerPlugin;
+using Xunit;
+
+namespace PluginTests
+{
+    public class SignInTests : Session
+    {
+        [Test]
+        public void P1_SignInLoadsTheUsersTreeWithBlankPasswords()
+        {
+            StartServer();
+            StartHost();
+            SignIn("alice", "alice123");
+            var root = WaitForTree();
+
+            var names = Ui(() => root.GetGroups(true).Select(g => g.Name).ToList());
+            Assert.Contains("Web", names);
+            Assert.Contains("Servers", names);
+            Assert.DoesNotContain("Finance", names);
+            Assert.All(Ui(() => root.GetEntries(true).ToList()), e => Assert.Equal("", Ui(() => e.Strings.Get(PwDefs.PasswordField)?.ReadString() ?? "")));
+            var title = (string)typeof(PasswordServerPluginExt).GetField("TitleBar", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(title, Ui(() => Main.Text));
+            var config = File.ReadAllText(Directory.GetFiles(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PasswordServerClientConfiguration.xml", SearchOption.AllDirectories).Single());
+            Assert.Contains("<UserName>alice</UserName>", config);
+            Assert.Contains(ServerUrl.TrimEnd('/'), config);
+        }
+    }
+}
