@@ -3584,11 +3584,7 @@ namespace PasswordServerPlugin
                 {
                     // A missing HasConfig counts as true. A config that is null or reports no
                     // config is checked against an empty configuration with nothing enforced.
-                    var configXml = (config != null) && (config.HasConfig ?? true) ? config.ConfigXml : @"<Configuration>
-    <!--
-        Default Pleasant Config for offline mode nothing is enforced
-    -->
-</Configuration>";
+                    var configXml = (config != null) && (config.HasConfig ?? true) ? config.ConfigXml : PasswordServerFileManager.DEFAULT_CONFIG;
                     _fileManager.ValidateLocalConfig(configXml);
                 }
                 catch (InvalidConfigException iex)

@@ -91,6 +91,7 @@ namespace PluginTests
         /// <summary>Starts the host's start program on an STA thread, as the user starts it.</summary>
         public void StartHost(params string[] args)
         {
+            File.Delete(KeePass.App.Configuration.AppConfigSerializer.EnforcedConfigFile);
             var ready = new ManualResetEvent(false);
             var ui = new Thread(() =>
             {
