@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace PluginTests
 {
@@ -26,46 +27,56 @@ namespace PluginTests
             int passed = 0, failed = 0;
             foreach (var name in names)
             {
-                var home = Path.Combine(Path.GetTempPath(), "plugintests-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(home);
-                var psi = new ProcessStartInfo("mono", "--debug \"" + typeof(Runner).Assembly.Location + "\" --one " + name)
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                psi.EnvironmentVariables["HOME"] = home;
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-                psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
-                var output = new System.Text.StringBuilder();
                 var watch = Stopwatch.StartNew();
-                using (var p = new Process { StartInfo = psi })
-                {
-                    p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                    p.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                    p.Start();
-                    p.BeginOutputReadLine();
-                    p.BeginErrorReadLine();
-                    var exited = p.WaitForExit(240000);
-                    if (!exited)
-                    {
-                        p.Kill();
-                        output.AppendLine("timed out");
-                    }
-                    else
-                    {
-                        p.WaitForExit();
-                    }
-                    var ok = exited && p.ExitCode == 0;
-                    if (ok) passed++; else failed++;
-                    Console.WriteLine("{0} {1} ({2:0.0}s)", ok ? "PASS" : "FAIL", name, watch.Elapsed.TotalSeconds);
-                    if (!ok)
-                        Console.WriteLine(output.ToString());
-                }
+                var output = RunChild(name);
+                // A display the X server refused is the machine's fault, not the test's: it gets one more try.
+                if (output != null && output.Contains("Could not open display"))
+                    output = RunChild(name);
+                if (output == null) passed++; else failed++;
+                Console.WriteLine("{0} {1} ({2:0.0}s)", output == null ? "PASS" : "FAIL", name, watch.Elapsed.TotalSeconds);
+                if (output != null)
+                    Console.WriteLine(output);
             }
             Console.WriteLine("{0} passed, {1} failed", passed, failed);
             return failed == 0 ? 0 : 1;
+        }
+
+        /// <summary>Runs one test in a child process with its own HOME; returns its output when it failed, else null.</summary>
+        private static string RunChild(string name)
+        {
+            var home = Path.Combine(Path.GetTempPath(), "plugintests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var psi = new ProcessStartInfo("mono", "--debug \"" + typeof(Runner).Assembly.Location + "\" --one " + name)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["HOME"] = home;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
+            var output = new System.Text.StringBuilder();
+            using (var p = new Process { StartInfo = psi })
+            {
+                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                p.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                var exited = p.WaitForExit(240000);
+                if (!exited)
+                {
+                    p.Kill();
+                    output.AppendLine("timed out");
+                }
+                else
+                {
+                    p.WaitForExit();
+                }
+                lock (output)
+                    return exited && p.ExitCode == 0 ? null : output.ToString();
+            }
         }
 
         private static int RunOne(string name)
@@ -95,8 +106,12 @@ namespace PluginTests
                 (instance as IDisposable)?.Dispose();
             }
             Console.Out.Flush();
-            Environment.Exit(code);
+            // Ends at once: at a normal exit Mono finalizes the windows still open, off their thread, and may crash.
+            _exit(code);
             return code;
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
     }
 }

@@ -161,7 +161,8 @@ namespace PluginTests
             Post(() =>
             {
                 var buttons = (Button[])box.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                buttons.First(b => b != null && b.DialogResult == answer).PerformClick();
+                // Mono's message box buttons carry no DialogResult: they are told apart by their text.
+                buttons.First(b => b != null && b.Text.Replace("&", "") == answer.ToString()).PerformClick();
             });
             WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
             return text;

@@ -28,5 +28,28 @@ namespace PluginTests
             Assert.Contains("<UserName>alice</UserName>", config);
             Assert.Contains(ServerUrl.TrimEnd('/'), config);
         }
+    
+        [Test]
+        public void P1_CancelAtFirstStartQuits()
+        {
+            StartServer();
+            StartHost();
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            Post(() => login.Close());
+            WaitUntil(() => KeePass.Program.MainForm == null, "the host to quit");
+        }
+
+        [Test]
+        public void P1_CancelledBrowserPromptLeavesTheLoginFormOpenWithItsError()
+        {
+            StartServer();
+            StartHost();
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            SetText(login, "txtServer", ServerUrl);
+            Click(login, "btnContinue");
+            Click(WaitForm("BasicAuthPrompt"), "btnCancel");
+            WaitUntil(() => Ui(() => Find(login, "lblStatus").Text) == "An error has occured. Please retry...", "the login form's error");
+            Assert.True(IsOpen("PasswordServerBrowserLoginForm"));
+        }
     }
 }
