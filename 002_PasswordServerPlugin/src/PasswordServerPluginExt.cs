@@ -657,11 +657,12 @@ namespace PasswordServerPlugin
             {
                 offlinePackage = GetCredentialsFromServer();
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 //If we were unable to retrieve the credentials, just save the
                 //old version. GetCredentialsFromServer will throw an exception
-                //if it encounters an error.
+                //if it encounters an error. A cancelled usage comment goes on to
+                //HandleGoOffline, which stays online.
             }
 
             _fileManager.CacheKeepassDb(_pwDb, _rootGroup, offlinePackage?.Expiry);

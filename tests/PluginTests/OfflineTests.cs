@@ -1,0 +1,289 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using KeePassLib;
+using KeePassLib.Keys;
+using KeePassLib.Serialization;
+using PasswordServerPlugin;
+using Xunit;
+
+namespace PluginTests
+{
+    public class OfflineTests : Session
+    {
+        private static readonly string CacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PleasantKeePass");
+
+        private void ClickItem(string text) => Post(() => Main.MainMenu.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
+
+        private bool ItemShown(string text) => Ui(() => Main.MainMenu.Items.Cast<ToolStripItem>().First(i => i.Text == text).Available);
+
+        /// <summary>Answers the open message box by its button's text (Mono's Yes button carries no DialogResult).</summary>
+        private string Answer(string button)
+        {
+            var text = WaitMessageBox();
+            var box = WaitForm("MessageBoxForm");
+            Post(() => box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick());
+            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
+            return text;
+        }
+
+        /// <summary>Disconnect/Cache..., Yes, then the offline password and its confirmation.</summary>
+        private Form GoOffline(string password, string confirm = null)
+        {
+            ClickItem("Disconnect/Cache...");
+            Answer("Yes");
+            var form = WaitForm("PasswordServerWorkOfflineForm");
+            SetText(form, "txtPassword", password);
+            SetText(form, "txtConfirmPassword", confirm ?? password);
+            Click(form, "btnWorkOffline");
+            return form;
+        }
+
+        /// <summary>Types the cache password into the open-cache form and submits it.</summary>
+        private void OpenCache(string password)
+        {
+            var form = WaitForm("PasswordServerWorkOfflineForm");
+            SetText(form, "txtPassword", password);
+            Click(form, "btnWorkOffline");
+        }
+
+        private void SignInAndGoOffline(Action<JsonNode> edit = null)
+        {
+            StartServer(edit);
+            StartHost();
+            SignIn("alice", "alice123");
+            WaitForTree();
+            GoOffline("Offline1pw");
+            WaitUntil(() => ItemShown("Working Offline"), "offline mode");
+        }
+
+        private void Reconnect()
+        {
+            ClickItem("Connect...");
+            SignIn("alice", "alice123", false);
+            WaitUntil(() => !ItemShown("Working Offline"), "online mode");
+        }
+
+        private string Password(string title) => Ui(() => Entry(title).Strings.ReadSafe(PwDefs.PasswordField));
+
+        [Test]
+        public void P16_GoOfflineCachesAndShowsTheCachedTree()
+        {
+            SignInAndGoOffline();
+
+            Assert.True(ItemShown("Connect..."));
+            Assert.False(ItemShown("Disconnect/Cache..."));
+            Assert.Equal("Offline Mode", Ui(() => Main.Text));
+            Assert.Equal("M4il-Secret", Password("Mail"));
+            Assert.Equal("Mail server settings: IMAP port 993, SMTP port 587.\n", Ui(() => System.Text.Encoding.UTF8.GetString(Entry("Mail").Binaries.Get("readme.txt").ReadData())));
+            Ui(() => Main.SelectGroup(Group("Web")));
+            Post(() => Main.EditGroup());
+            var form = WaitForm("GroupForm");
+            Assert.True(Ui(() => ((TextBox)Find(form, "m_tbName")).ReadOnly));
+            Click(form, "m_btnCancel");
+
+            // The cache: expiry, config, then the database keyed by the password plus the device id.
+            var deviceId = (string)typeof(PasswordServerPluginExt).GetMethod("GetUniqueDeviceId", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            using (var fs = File.OpenRead(Path.Combine(CacheDir, "CacheFile.kdbx")))
+            {
+                var head = new byte[12];
+                fs.Read(head, 0, 12);
+                var expiry = DateTimeOffset.FromFileTime(BitConverter.ToInt64(head, 0));
+                Assert.InRange(expiry, DateTimeOffset.Now.AddDays(6.9), DateTimeOffset.Now.AddDays(7));
+                fs.Seek(BitConverter.ToInt32(head, 8), SeekOrigin.Current);
+                var db = new PwDatabase();
+                db.MasterKey = new CompositeKey();
+                db.MasterKey.AddUserKey(new KcpPassword("Offline1pw" + deviceId));
+                new KdbxFile(db).Load(fs, KdbxFormat.Default, null);
+                Assert.Equal("Db01-Root!", db.RootGroup.GetEntries(true).First(e => e.Strings.ReadSafe(PwDefs.TitleField) == "db01").Strings.ReadSafe(PwDefs.PasswordField));
+            }
+            Assert.True(File.Exists(Path.Combine(CacheDir, "OfflineConfig.bin")));
+            Assert.Contains("\"PasswordMinLength\":8", File.ReadAllText(Path.Combine(CacheDir, "CachePolicy.txt")));
+        }
+
+        [Test]
+        public void P16_CancelledViewOfflineCommentStaysOnline()
+        {
+            StartServer(d => d["Users"][1]["Rights"][0]["CommentActions"] = new JsonArray("ViewOffline"));
+            StartHost();
+            SignIn("alice", "alice123");
+            WaitForTree();
+            GoOffline("Offline1pw");
+            Click(WaitForm("UsageCommentForm"), "CancelButton");
+            Assert.Equal("User cannot sync passwords offline without submitting a usage comment.  Operation cancelled.", Answer("OK"));
+
+            Assert.False(ItemShown("Working Offline"));
+            Assert.True(ItemShown("Disconnect/Cache..."));
+            Assert.False(File.Exists(Path.Combine(CacheDir, "CacheFile.kdbx")));
+        }
+
+        /// <summary>Quits and starts the host again (in this process), as the user does.</summary>
+        private void Restart()
+        {
+            var old = Main;
+            Ui(() => old.RestartApplication());
+            WaitUntil(() => Main != null && Main != old, "the host to start again");
+        }
+
+        [Test]
+        public void P17_WorkOfflineAtSignInOpensTheCacheReadOnly()
+        {
+            SignInAndGoOffline(d => d["Users"][1]["Rights"][1]["Allow"] = new JsonArray("View"));
+            StopServer();
+            Restart();
+            Click(WaitForm("PasswordServerBrowserLoginForm"), "btnWorkOffline2");
+            OpenCache("Offline1pw");
+            WaitForTree();
+
+            Assert.True(ItemShown("Working Offline"));
+            Assert.Equal("M4il-Secret", Password("Mail"));
+            Post(() => Password("db01"));
+            Assert.Equal("User does not have access to view or copy password, data will be invalid", Answer("OK"));
+            Ui(() => Main.SelectEntry(Entry("Mail")));
+            Post(() => Main.EditEntry());
+            var form = WaitForm("PwEntryForm");
+            Assert.True(Ui(() => ((TextBox)Find(form, "m_tbTitle")).ReadOnly));
+            Click(form, "m_btnCancel");
+        }
+
+        [Test]
+        public void P18_ConnectSignsInAgainAndReloadsTheServerTree()
+        {
+            SignInAndGoOffline();
+            Reconnect();
+
+            Assert.True(ItemShown("Disconnect/Cache..."));
+            Assert.Equal("", Ui(() => Entry("Mail").Strings.Get(PwDefs.PasswordField).ReadString()));
+            Assert.NotEqual("Offline Mode", Ui(() => Main.Text));
+        }
+
+        [Test]
+        public void P28_ConnectionLostOffersTheCache()
+        {
+            SignInAndGoOffline();
+            Reconnect();
+            StopServer();
+            Post(() => Main.RefreshDatabase());
+            Assert.StartsWith("Connection to Pleasant Password Server was lost.", Answer("OK"));
+            Assert.StartsWith("KeePass was unable to connect to Password Server.", Answer("Yes"));
+            OpenCache("Offline1pw");
+            WaitUntil(() => ItemShown("Working Offline"), "offline mode");
+            Assert.Equal("M4il-Secret", Password("Mail"));
+        }
+
+        [Test]
+        public void P28_ConnectionLostWithoutCacheQuits()
+        {
+            StartServer();
+            StartHost();
+            SignIn("alice", "alice123");
+            WaitForTree();
+            StopServer();
+            var main = Main;
+            Post(() => Main.RefreshDatabase());
+            Assert.StartsWith("Connection to Pleasant Password Server was lost.", Answer("OK"));
+            WaitUntil(() => main.IsDisposed && Main == null, "the host to quit");
+        }
+
+        [Test]
+        public void OfflinePasswordPolicyCountsUtf8BytesPerClass()
+        {
+            StartServer(d =>
+            {
+                d["OfflinePasswordPolicy"]["PasswordMaxLength"] = 12;
+                d["OfflinePasswordPolicy"]["PasswordMinSpecial"] = 1;
+            });
+            StartHost();
+            SignIn("alice", "alice123");
+            WaitForTree();
+            var form = GoOffline("Ab1!xyz");
+            // Too short, too long in bytes (11 characters, 13 bytes), then lower, upper ("Ä" is none), digit and special missing.
+            foreach (var weak in new[] { "Ab1!vwxyzéé", "AB1!WXYZ", "Äb1!wxyz", "Abc!wxyz", "Ab12wxyz" })
+            {
+                Assert.Equal("Please ensure that the password satisfies the user's password policy.", Answer("OK"));
+                SetText(form, "txtPassword", weak);
+                SetText(form, "txtConfirmPassword", weak);
+                Click(form, "btnWorkOffline");
+            }
+            Assert.Equal("Please ensure that the password satisfies the user's password policy.", Answer("OK"));
+            // 7 characters are 8 bytes: long enough, but the confirmation differs.
+            SetText(form, "txtPassword", "Ab1!xyé");
+            Click(form, "btnWorkOffline");
+            Assert.Equal("Please ensure that the password and confirmation fields match.", Answer("OK"));
+            SetText(form, "txtConfirmPassword", "Ab1!xyé");
+            Click(form, "btnWorkOffline");
+            WaitUntil(() => ItemShown("Working Offline"), "offline mode");
+        }
+
+        [Test]
+        public void CachedUserDataMustMatchPasswordAndServer()
+        {
+            SignInAndGoOffline();
+            Reconnect();
+            StopServer();
+            foreach (var (password, server) in new[] { ("Offline1px", ServerUrl), ("Offline1pw", ServerUrl.Replace("127.0.0.1", "localhost")) })
+            {
+                Post(() => Main.RefreshDatabase());
+                Answer("OK");
+                Answer("Yes");
+                var form = WaitForm("PasswordServerWorkOfflineForm");
+                SetText(form, "txtServer", server);
+                OpenCache(password);
+                Assert.Equal("User alice cannot login offline:\nCould not open cache.  Please make sure your username and password are correct.", Answer("OK"));
+            }
+            Assert.False(ItemShown("Working Offline"));
+        }
+
+        [Test]
+        public void ExpiredCacheIsRefusedAndCleared()
+        {
+            StartServer(d => d["OfflineExpiryDays"] = -1);
+            StartHost();
+            SignIn("alice", "alice123");
+            WaitForTree();
+            GoOffline("Offline1pw");
+            Assert.Equal("User alice cannot login offline:\nThe offline backup is expired and cannot be opened\nOffline data will be removed", Answer("OK"));
+            Assert.False(File.Exists(Path.Combine(CacheDir, "CacheFile.kdbx")) || File.Exists(Path.Combine(CacheDir, "OfflineConfig.bin")));
+        }
+
+        [Test]
+        public void P17_MissingCacheAtSignInIsRefused()
+        {
+            SignInAndGoOffline();
+            StopServer();
+            Restart();
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            File.Delete(Path.Combine(CacheDir, "CacheFile.kdbx"));
+            Click(login, "btnWorkOffline2");
+            Assert.Equal("Could not find cache. Please connect to the server and cache your data.", Answer("OK"));
+            WaitUntil(() => WaitForm("PasswordServerBrowserLoginForm") != login, "the login form again");
+        }
+
+        [Test]
+        public void P17_CacheWithAnotherEnforcedConfigurationRestartsTheHost()
+        {
+            const string enforced = "<Configuration><Policy><Export>false</Export></Policy></Configuration>";
+            StartServer(d => d["ClientConfigs"]["KeePass"]["ConfigXml"] = enforced);
+            StartHost();
+            SignIn("alice", "alice123");
+            Answer("OK");
+            SignIn("alice", "alice123", false);
+            WaitForTree();
+            GoOffline("Offline1pw");
+            WaitUntil(() => ItemShown("Working Offline"), "offline mode");
+            var config = KeePass.App.Configuration.AppConfigSerializer.EnforcedConfigFile;
+            File.WriteAllText(config, "<Configuration />");
+            StopServer();
+            Restart();
+            Click(WaitForm("PasswordServerBrowserLoginForm"), "btnWorkOffline2");
+            OpenCache("Offline1pw");
+            var main = Main;
+            Assert.Equal("Config file is invalid, keepass will restart with a valid config file", Answer("OK"));
+            WaitUntil(() => Main != null && Main != main, "the host to restart");
+            Assert.Equal(enforced, File.ReadAllText(config));
+        }
+    }
+}
