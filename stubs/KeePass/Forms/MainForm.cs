@@ -176,6 +176,9 @@ namespace KeePass.Forms
             m_toolMain.Items.Add(new ToolStripSeparator());
             m_toolMain.Items.Add(m_tbQuickFind);
             m_tbQuickFind.Size = new Size(180, 25);
+            // Mono's finalizer of the combo box (and its host) disposes it off the UI thread, failing at process exit.
+            GC.SuppressFinalize(m_tbQuickFind);
+            GC.SuppressFinalize(m_tbQuickFind.ComboBox);
             m_tbQuickFind.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Enter) QuickSearch(m_tbQuickFind.Text);
