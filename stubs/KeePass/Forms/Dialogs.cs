@@ -181,7 +181,10 @@ namespace KeePass.Forms
         }
     }
 
-    /// <summary>Shows a group's name, notes, icon, custom icon and default auto-type sequence; on OK stores the changed ones.</summary>
+    /// <summary>
+    /// Shows a group's name, notes, icon, custom icon and default auto-type sequence; on OK stores them all,
+    /// so each raises GroupChanged, changed or not.
+    /// </summary>
     public class GroupForm : StandInDialog
     {
         private readonly PwGroup m_pg;
@@ -226,12 +229,13 @@ namespace KeePass.Forms
         {
             if (!m_bReadOnly)
             {
-                var bModified = false;
-                if (m_tbName.Text != m_pg.Name) { m_pg.Name = m_tbName.Text; bModified = true; }
-                if (m_tbNotes.Text != m_pg.Notes) { m_pg.Notes = m_tbNotes.Text; bModified = true; }
-                if ((int)m_numIcon.Value != (int)m_pg.IconId) { m_pg.IconId = (PwIcon)(int)m_numIcon.Value; bModified = true; }
-                if (m_tbAutoType.Text != m_pg.DefaultAutoTypeSequence) { m_pg.DefaultAutoTypeSequence = m_tbAutoType.Text; bModified = true; }
-                if (!m_uCustomIcon.Equals(m_pg.CustomIconUuid)) { m_pg.CustomIconUuid = m_uCustomIcon; bModified = true; }
+                var bModified = m_tbName.Text != m_pg.Name || m_tbNotes.Text != m_pg.Notes || (int)m_numIcon.Value != (int)m_pg.IconId ||
+                    m_tbAutoType.Text != m_pg.DefaultAutoTypeSequence || !m_uCustomIcon.Equals(m_pg.CustomIconUuid);
+                m_pg.Name = m_tbName.Text;
+                m_pg.Notes = m_tbNotes.Text;
+                m_pg.IconId = (PwIcon)(int)m_numIcon.Value;
+                m_pg.DefaultAutoTypeSequence = m_tbAutoType.Text;
+                m_pg.CustomIconUuid = m_uCustomIcon;
                 m_pg.Touch(bModified, false);
             }
             DialogResult = DialogResult.OK;
