@@ -176,6 +176,8 @@ namespace KeePass.Forms
             m_toolMain.Items.Add(new ToolStripSeparator());
             m_toolMain.Items.Add(m_tbQuickFind);
             m_tbQuickFind.Size = new Size(180, 25);
+            // Mono's tool strip host disposes its combo box from the finalizer at exit, where it fails.
+            GC.SuppressFinalize(m_tbQuickFind);
             m_tbQuickFind.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Enter) QuickSearch(m_tbQuickFind.Text);
