@@ -29,9 +29,12 @@ namespace PluginTests
             {
                 var watch = Stopwatch.StartNew();
                 var output = RunChild(name);
-                // A display the X server refused is the machine's fault, not the test's: it gets one more try.
-                if (output != null && output.Contains("Could not open display"))
+                // A display the X server refused is the machine's fault, not the test's: it gets two more tries.
+                for (var retry = 0; retry < 2 && output != null && output.Contains("Could not open display"); retry++)
+                {
+                    System.Threading.Thread.Sleep(3000);
                     output = RunChild(name);
+                }
                 if (output == null) passed++; else failed++;
                 Console.WriteLine("{0} {1} ({2:0.0}s)", output == null ? "PASS" : "FAIL", name, watch.Elapsed.TotalSeconds);
                 if (output != null)
