@@ -77,6 +77,24 @@ namespace PluginTests
                 {
                     p.WaitForExit();
                 }
+                var pids = Path.Combine(home, "servers.pid");
+                foreach (var pid in File.Exists(pids) ? File.ReadAllLines(pids) : new string[0])
+                {
+                    try
+                    {
+                        Process.GetProcessById(int.Parse(pid)).Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                try
+                {
+                    Directory.Delete(home, true);
+                }
+                catch (Exception)
+                {
+                }
                 lock (output)
                     return exited && p.ExitCode == 0 ? null : output.ToString();
             }

@@ -62,6 +62,8 @@ namespace PluginTests
                 RedirectStandardError = true
             };
             _server = Process.Start(psi);
+            // The runner stops what a crashed test leaves running.
+            File.AppendAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "servers.pid"), _server.Id + "\n");
             _server.OutputDataReceived += (s, e) => { };
             _server.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.WriteLine("server: " + e.Data); };
             _server.BeginOutputReadLine();
