@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using KeePass.Forms;
 using KeePassLib;
@@ -17,19 +14,14 @@ namespace PluginTests
 {
     public class EntryTests : Session
     {
-        private static readonly Guid Web = new Guid("f0000000-0000-0000-0000-000000000001");
-        private static readonly Guid Servers = new Guid("f0000000-0000-0000-0000-000000000003");
-        private static readonly Guid Mail = new Guid("e0000000-0000-0000-0000-000000000001");
         private static readonly Guid Db01 = new Guid("e0000000-0000-0000-0000-000000000003");
         private static readonly Guid Bank = new Guid("e0000000-0000-0000-0000-000000000004");
         private const string Refused = "Access denied. The password is not revealed.";
 
-        private void Start(string user, Action<System.Text.Json.Nodes.JsonNode> edit = null)
+        /// <summary>Starts as every test does, with an empty clipboard for the tests to read.</summary>
+        private new void Start(string user, Action<System.Text.Json.Nodes.JsonNode> edit = null)
         {
-            StartServer(edit);
-            StartHost();
-            SignIn(user, user + "123");
-            WaitForTree();
+            base.Start(user, edit);
             Ui(() => Clipboard.Clear());
         }
 
@@ -41,48 +33,10 @@ namespace PluginTests
 
         private int Count(string title) => Ui(() => Db.RootGroup.GetEntries(true).Count(e => e.Strings.Get(PwDefs.TitleField).ReadString() == title));
 
-        /// <summary>A client of the test's own, signed in to the server as the user.</summary>
-        private PassManClient Server(string user)
-        {
-            var client = new PassManClient("{00000000-0000-0000-0000-000000000000}", "T", "Test", "kp4pps://callback", () => false) { ServerUrl = ServerUrl };
-            var verifier = Guid.NewGuid().ToString("N");
-            var request = (HttpWebRequest)WebRequest.Create(client.GetAuthorizeUrl(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(verifier))), "s"));
-            request.AllowAutoRedirect = false;
-            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user + "123"));
-            using (var response = request.GetResponse())
-                client.GetAccessToken(Regex.Match(response.Headers["Location"], "code=(\\w+)").Groups[1].Value, verifier);
-            return client;
-        }
-
-        /// <summary>Closes the open message box and returns its text (Mono's message box buttons carry no DialogResult to click by).</summary>
-        private string Answer()
-        {
-            var text = WaitMessageBox();
-            var box = WaitForm("MessageBoxForm");
-            Ui(() => box.DialogResult = DialogResult.OK);
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
-            return text;
-        }
-
-        /// <summary>Answers the usage comment prompt: OK with the text, or Cancel when it is null.</summary>
-        private void Comment(string text)
-        {
-            var form = WaitForm("UsageCommentForm");
-            if (text != null) SetText(form, "UsageCommentText", text);
-            Click(form, text != null ? "OkButton" : "CancelButton");
-            WaitUntil(() => Ui(() => form.IsDisposed || !form.Visible), "the comment form to close");
-        }
-
         private Form Open(string name, Action action)
         {
             Post(action);
             return WaitForm(name);
-        }
-
-        private void Close(Form form, string button)
-        {
-            Click(form, button);
-            WaitUntil(() => Ui(() => form.IsDisposed || !form.Visible), form.Name + " to close");
         }
 
         /// <summary>
@@ -130,8 +84,8 @@ namespace PluginTests
             Ui(() => Clipboard.Clear());
             Post(() => Main.CopyPassword());
             Comment(null);
-            Assert.Contains("without submitting a usage comment", Answer());
-            Assert.Equal(Refused, Answer());
+            Assert.Contains("without submitting a usage comment", AnswerMessageBox());
+            Assert.Equal(Refused, AnswerMessageBox());
             Assert.Equal("", Ui(() => Clipboard.GetText()));
         }
 
@@ -141,8 +95,8 @@ namespace PluginTests
             Start("bob");
             Select("Mail");
             Post(() => Main.CopyPassword());
-            Assert.Contains("lacks the ViewPassword right", Answer());
-            Assert.Equal(Refused, Answer());
+            Assert.Contains("lacks the ViewPassword right", AnswerMessageBox());
+            Assert.Equal(Refused, AnswerMessageBox());
             Assert.Equal("", Ui(() => Clipboard.GetText()));
         }
 
@@ -157,7 +111,7 @@ namespace PluginTests
             Attach(form, "wiki.txt", Encoding.UTF8.GetBytes("wiki notes"));
             Close(form, "m_btnOK");
 
-            var client = Server("alice");
+            var client = Api("alice");
             var added = Added(client, Web, "Wiki");
             Assert.Equal(added.Id, new Guid(Entry("Wiki").Uuid.UuidBytes));
             Assert.Equal("W1ki-Pass", client.GetCredentialPassword(added.Id));
@@ -170,9 +124,9 @@ namespace PluginTests
             Start("bob");
             Ui(() => Main.SelectGroup(Group("Web")));
             Post(() => Main.AddEntry());
-            Assert.Contains("Access denied. \"bob\" does not currently have the ability to create an entry", Answer());
+            Assert.Contains("Access denied. \"bob\" does not currently have the ability to create an entry", AnswerMessageBox());
             Assert.False(IsOpen("PwEntryForm"));
-            Assert.Equal(new[] { "Mail" }, Server("bob").GetCredentialGroup(Web).Credentials.Select(c => c.Name));
+            Assert.Equal(new[] { "Mail" }, Api("bob").GetCredentialGroup(Web).Credentials.Select(c => c.Name));
         }
 
         [Test]
@@ -188,10 +142,10 @@ namespace PluginTests
             Ui(() => pe.Uuid = new PwUuid(Bank.ToByteArray()));
             Close(form, "m_btnOK");
 
-            var added = Added(Server("alice"), Web, "Wiki");
+            var added = Added(Api("alice"), Web, "Wiki");
             Assert.NotEqual(Bank, added.Id);
             Assert.Equal(added.Id, new Guid(Ui(() => pe.Uuid.UuidBytes)));
-            Assert.Equal("Bank", Server("admin").GetCredential(Bank).Name);
+            Assert.Equal("Bank", Api("admin").GetCredential(Bank).Name);
             Ui(() => Clipboard.Clear());
             Select("Wiki");
             Ui(() => Main.CopyPassword());
@@ -202,7 +156,7 @@ namespace PluginTests
         public void P6_EditLoadsTheEntryFreshAndSendsTheChange()
         {
             Start("alice");
-            var admin = Server("admin");
+            var admin = Api("admin");
             var changed = admin.GetCredential(Mail);
             changed.Notes = "Changed on the server";
             admin.UpdateCredential(changed);
@@ -244,14 +198,14 @@ namespace PluginTests
             SetText(form, "m_tbNotes", "Rebuilt");
             Click(form, "m_btnOK");
             Comment(null);
-            Assert.Contains("usage comment is required for ModifyEntries", Answer());
+            Assert.Contains("usage comment is required for ModifyEntries", AnswerMessageBox());
             Assert.True(IsOpen("PwEntryForm"));
-            Assert.Equal("Production database", Server("admin").GetCredential(Db01).Notes);
+            Assert.Equal("Production database", Api("admin").GetCredential(Db01).Notes);
 
             Click(form, "m_btnOK");
             Comment("rebuilt after the outage");
             WaitUntil(() => !IsOpen("PwEntryForm"), "the form to close");
-            Assert.Equal("Rebuilt", Server("admin").GetCredential(Db01).Notes);
+            Assert.Equal("Rebuilt", Api("admin").GetCredential(Db01).Notes);
         }
 
         private void EditWithRefusedAttachment(bool allowed, int size, string message)
@@ -261,9 +215,9 @@ namespace PluginTests
             var form = Open("PwEntryForm", () => Main.EditEntry());
             Attach(form, "scan.bin", new byte[size]);
             Click(form, "m_btnOK");
-            Assert.Contains(message, Answer());
+            Assert.Contains(message, AnswerMessageBox());
             WaitUntil(() => !IsOpen("PwEntryForm"), "the form to close");
-            Assert.Empty(Server("alice").GetAttachments(new Guid("e0000000-0000-0000-0000-000000000002")));
+            Assert.Empty(Api("alice").GetAttachments(new Guid("e0000000-0000-0000-0000-000000000002")));
         }
 
         [Test]
@@ -282,7 +236,7 @@ namespace PluginTests
             Assert.False(Ui(() => Find(form, "RadioButtonFlowPanel").Visible || Find(form, "CommentFlowPanel").Visible));
             Assert.True(Ui(() => ((RadioButton)Find(form, "ArchiveRadioButton")).Checked));
             Close(form, "OkButton");
-            var client = Server("alice");
+            var client = Api("alice");
             WaitUntil(() => client.GetCredentialGroup(Web).Credentials.Count == 0, "Mail to leave the server's tree");
         }
 
@@ -295,10 +249,10 @@ namespace PluginTests
             Assert.True(Ui(() => Find(form, "RadioButtonFlowPanel").Visible && Find(form, "CommentFlowPanel").Visible));
             Ui(() => ((RadioButton)Find(form, "PermanentlyDeleteRadioButton")).Checked = true);
             Click(form, "OkButton");
-            Assert.Equal("The comment field cannot be empty.", Answer());
+            Assert.Equal("The comment field cannot be empty.", AnswerMessageBox());
             SetText(form, "UsageCommentText", "decommissioned");
             Close(form, "OkButton");
-            var admin = Server("admin");
+            var admin = Api("admin");
             WaitUntil(() => admin.GetCredentialGroup(Servers).Credentials.Count == 0, "db01 to leave the server's tree");
         }
 
@@ -309,7 +263,7 @@ namespace PluginTests
             Select("Mail");
             Close(Open("DeletionForm", () => Main.DeleteEntry()), "CancelButton");
             WaitUntil(() => Count("Mail") == 1, "Mail back in the tree");
-            Assert.Single(Server("alice").GetCredentialGroup(Web).Credentials);
+            Assert.Single(Api("alice").GetCredentialGroup(Web).Credentials);
         }
 
         [Test]
@@ -318,7 +272,7 @@ namespace PluginTests
             Start("bob");
             Select("Mail");
             Post(() => Main.DeleteEntry());
-            Assert.Equal("You do not have permissions to archive or delete the entry \"Mail\"", Answer());
+            Assert.Equal("You do not have permissions to archive or delete the entry \"Mail\"", AnswerMessageBox());
             WaitUntil(() => Count("Mail") == 1, "Mail back in the tree");
             Assert.False(IsOpen("DeletionForm"));
         }

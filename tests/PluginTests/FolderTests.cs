@@ -1,11 +1,6 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using PassMan.Client;
 using PassMan.Client.ServiceModels;
 using Xunit;
 
@@ -14,14 +9,6 @@ namespace PluginTests
     public class FolderTests : Session
     {
         private volatile bool _done;
-
-        private void Start(string user)
-        {
-            StartServer();
-            StartHost();
-            SignIn(user, user + "123");
-            WaitForTree();
-        }
 
         /// <summary>Selects the group (if named), then queues the user action; Done() waits until it has returned.</summary>
         private void Act(Action action, string group = null)
@@ -37,23 +24,6 @@ namespace PluginTests
 
         private void Done() => WaitUntil(() => _done, "the action to finish");
 
-        /// <summary>Closes the open message box (Mono's message box buttons carry no DialogResult).</summary>
-        private string Answer()
-        {
-            var text = WaitMessageBox();
-            var box = WaitForm("MessageBoxForm");
-            Ui(() => box.DialogResult = DialogResult.OK);
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
-            return text;
-        }
-
-        private void Comment(string text)
-        {
-            var form = WaitForm("UsageCommentForm");
-            SetText(form, "UsageCommentText", text);
-            Click(form, text == null ? "CancelButton" : "OkButton");
-        }
-
         private void EditForm(string name)
         {
             var form = WaitForm("GroupForm");
@@ -62,28 +32,11 @@ namespace PluginTests
             Click(form, "m_btnOK");
         }
 
-        /// <summary>The server's tree as the user sees it, read through a client of its own.</summary>
-        private SCredentialGroup ServerTree(string user)
-        {
-            var client = new PassManClient("{00000000-0000-0000-0000-000000000000}", "T", "Test", "kp4pps://callback", () => false) { ServerUrl = ServerUrl };
-            var verifier = Guid.NewGuid().ToString("N");
-            var request = (HttpWebRequest)WebRequest.Create(client.GetAuthorizeUrl(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(verifier))), "s"));
-            request.AllowAutoRedirect = false;
-            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user + "123"));
-            using (var response = request.GetResponse())
-                client.GetAccessToken(Regex.Match(response.Headers["Location"], "code=(\\w+)").Groups[1].Value, verifier);
-            return client.GetDatabaseHierarchy();
-        }
+        /// <summary>The server's tree as the user sees it.</summary>
+        private SCredentialGroup ServerTree(string user) => Api(user).GetDatabaseHierarchy();
 
         private static SCredentialGroup Find(SCredentialGroup g, string name) =>
             g.Name == name ? g : g.Children.Select(c => Find(c, name)).FirstOrDefault(c => c != null);
-
-        /// <summary>Disposes the open windows first: Mono finalizing them at exit can crash in GDI+.</summary>
-        public override void Dispose()
-        {
-            Ui(() => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Dispose()));
-            base.Dispose();
-        }
 
         private bool HasGroup(string name) => Ui(() => Db.RootGroup.GetGroups(true).Any(g => g.Name == name));
 
@@ -115,7 +68,7 @@ namespace PluginTests
         {
             Start("alice");
             Act(Main.AddGroup, "Servers");
-            var message = Answer();
+            var message = AnswerMessageBox();
             Assert.StartsWith("Access denied. \"alice\" does not currently have the ability", message);
             Assert.Contains("parent folder \"Servers\"", message);
             Done();
@@ -166,7 +119,7 @@ namespace PluginTests
             Act(Main.EditGroup, "Hosts");
             EditForm("Machines");
             Comment(null);
-            Assert.Equal("A usage comment is required for ModifyFolderNames here.", Answer());
+            Assert.Equal("A usage comment is required for ModifyFolderNames here.", AnswerMessageBox());
             Done();
             Assert.True(HasGroup("Hosts") && !HasGroup("Machines"));
             Assert.NotNull(Find(ServerTree("admin"), "Hosts"));
@@ -221,7 +174,7 @@ namespace PluginTests
         {
             Start("bob");
             Act(Main.DeleteGroup, "Shops");
-            Assert.Equal("You do not have permissions to archive or delete the group \"Shops\"", Answer());
+            Assert.Equal("You do not have permissions to archive or delete the group \"Shops\"", AnswerMessageBox());
             Done();
             Assert.True(HasGroup("Shops"));
             Assert.NotNull(Find(ServerTree("bob"), "Shops"));
@@ -271,8 +224,8 @@ namespace PluginTests
 
             Act(() => Main.MoveGroup(Group("Servers"), Group("Web")));
             Comment(null);
-            Assert.Equal("User cannot move folders without submitting a usage comment", Answer());
-            Answer(); // the host's own report of the refused drop
+            Assert.Equal("User cannot move folders without submitting a usage comment", AnswerMessageBox());
+            AnswerMessageBox(); // the host's own report of the refused drop
             Done();
             Assert.Same(Db.RootGroup, Group("Servers").ParentGroup);
             Assert.Null(Find(Find(ServerTree("admin"), "Web"), "Servers"));

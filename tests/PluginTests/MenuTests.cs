@@ -1,14 +1,7 @@
-using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using PassMan.Client;
 using PassMan.Client.ServiceModels;
 using Xunit;
 
@@ -17,36 +10,7 @@ namespace PluginTests
     /// <summary>P13-P15, P19-P22: the plug-in's menus, toolbar buttons and search.</summary>
     public class MenuTests : Session
     {
-        private static readonly Guid Web = new Guid("f0000000-0000-0000-0000-000000000001");
-        private static readonly Guid Mail = new Guid("e0000000-0000-0000-0000-000000000001");
-        private static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-
-        /// <summary>Starts the server and the host and signs the user in.</summary>
-        private void Start(string user)
-        {
-            StartServer();
-            StartHost();
-            SignIn(user, user + "123");
-            WaitForTree();
-        }
-
-        /// <summary>A client of the server's API of its own, signed in as the browser would.</summary>
-        private PassManClient Api(string user, string password)
-        {
-            var client = new PassManClient("{00000000-0000-0000-0000-000000000000}", "T1", "Test", "kp4pps://callback", () => false) { ServerUrl = ServerUrl };
-            var verifier = Guid.NewGuid().ToString("N");
-            var challenge = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(verifier)));
-            var request = (HttpWebRequest)WebRequest.Create(client.GetAuthorizeUrl(challenge, "s"));
-            request.AllowAutoRedirect = false;
-            request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
-            using (var response = (HttpWebResponse)request.GetResponse())
-                client.GetAccessToken(Uri.UnescapeDataString(Regex.Match(response.Headers["Location"], "code=([^&]*)").Groups[1].Value), verifier);
-            return client;
-        }
-
-        private ToolStripItem Item(ToolStripItemCollection items, string text) => items.Cast<ToolStripItem>().First(i => i.Text == text);
-
-        private ToolStripItem ServerItem(string text) => Ui(() => Item(((ToolStripMenuItem)Item(Main.MainMenu.Items, "Password Server")).DropDownItems, text));
+        private ToolStripItem ServerItem(string text) => Ui(() => Item(ServerMenu, text));
 
         private ToolStripItem Tool(string text) => Ui(() => Item(((ToolStrip)Find(Main, "m_toolMain")).Items, text));
 
@@ -70,16 +34,6 @@ namespace PluginTests
             Post(() => Item(items, text).PerformClick());
         }
 
-        /// <summary>Clicks OK on the open message box (Mono's OK button carries no DialogResult) and returns its text.</summary>
-        private string Ok()
-        {
-            var text = WaitMessageBox();
-            var box = WaitForm("MessageBoxForm");
-            Post(() => ((Button[])box.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box)).First(b => b?.Text == "OK").PerformClick());
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
-            return text;
-        }
-
         private string[] Listed() => Ui(() => ((ListView)Find(Main, "m_lvEntries")).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
 
         [Test]
@@ -90,7 +44,7 @@ namespace PluginTests
             Post(() => Tool("Favourites").PerformClick());
             WaitUntil(() => Listed().SequenceEqual(new[] { "Mail" }), "the favourites list");
 
-            var api = Api("alice", "alice123");
+            var api = Api("alice");
             ContextClick("Book shop", "Add To Favourites");
             WaitUntil(() => api.GetUserFavourites().Count == 2, "Book shop among the server's favourites");
             // The item is found by its text, so the text has followed.
@@ -102,7 +56,7 @@ namespace PluginTests
         public void P14_SearchAddsEntriesTheServerFindsToTheirFolders()
         {
             Start("alice");
-            var api = Api("admin", "admin123");
+            var api = Api("admin");
             api.AddCredential(new SCredential { Name = "Router", Username = "netadmin", Password = "R0uter-Pw", GroupId = Web });
             Ui(() => Main.QuickSearch("netadmin"));
             Assert.Equal("Web", Ui(() => Entry("Router").ParentGroup.Name));
@@ -115,10 +69,10 @@ namespace PluginTests
         public void P15_RefreshReloadsTheTreeAndOffersTheCache()
         {
             Start("alice");
-            Api("admin", "admin123").AddCredential(new SCredential { Name = "Router", Password = "R0uter-Pw", GroupId = Web });
+            Api("admin").AddCredential(new SCredential { Name = "Router", Password = "R0uter-Pw", GroupId = Web });
             Ui(() => Main.RefreshDatabase());
             Assert.Equal("Web", Ui(() => Entry("Router").ParentGroup.Name));
-            Assert.True(Ui(() => Item(Main.MainMenu.Items, "Disconnect/Cache...").Available));
+            Assert.True(ItemShown("Disconnect/Cache..."));
         }
 
         [Test]
@@ -144,7 +98,7 @@ namespace PluginTests
         {
             Start("alice");
             Post(() => ServerItem("About Server").PerformClick());
-            var text = Ok();
+            var text = AnswerMessageBox();
             Assert.Matches(@"^Net Version: \S.*\nServer Version: 7\.11\.0\nOS Version: \S.*\nPing: \d+$", text);
             var saved = File.ReadAllText(Path.Combine(AppData, "PleasantKeePass", "ServerInfo.txt"));
             Assert.Matches(@"Server Version: 7\.11\.0\n(.|\n)*DNS Information: \S+\nPing: \d+$", saved);
@@ -160,7 +114,7 @@ namespace PluginTests
             SetText(form, "NewPasswordText", "N3w-Secret");
             SetText(form, "ConfirmPasswordText", "N3w-Secret");
             Click(form, "OkButton");
-            Assert.Equal("Password changed successfully.", Ok());
+            Assert.Equal("Password changed successfully.", AnswerMessageBox());
             Assert.NotNull(Api("alice", "N3w-Secret").GetAccountInfo());
         }
 
@@ -179,9 +133,9 @@ namespace PluginTests
         public void WithoutOfflineRightOrFavouritesTheirButtonsStayHidden()
         {
             Start("bob");
-            Assert.False(Ui(() => Item(Main.MainMenu.Items, "Disconnect/Cache...").Available));
+            Assert.False(ItemShown("Disconnect/Cache..."));
             Assert.False(Ui(() => Tool("Favourites").Available));
-            var config = File.ReadAllText(Directory.GetFiles(AppData, "PasswordServerClientConfiguration.xml", SearchOption.AllDirectories).Single());
+            var config = ClientConfig();
             Assert.Contains("<IsOfflinePermitted>false</IsOfflinePermitted>", config);
         }
 
@@ -195,11 +149,11 @@ namespace PluginTests
             SetText(form, "NewPasswordText", "N3w-Secret");
             SetText(form, "ConfirmPasswordText", "N3w-Other");
             Click(form, "OkButton");
-            Assert.Equal("The new password and its confirmation do not match.", Ok());
+            Assert.Equal("The new password and its confirmation do not match.", AnswerMessageBox());
             Assert.True(IsOpen("ChangePasswordForm"));
             SetText(form, "ConfirmPasswordText", "N3w-Secret");
             Click(form, "OkButton");
-            Assert.Equal("The old password is incorrect.", Ok());
+            Assert.Equal("The old password is incorrect.", AnswerMessageBox());
             Assert.NotNull(Api("alice", "alice123").GetAccountInfo());
         }
     }

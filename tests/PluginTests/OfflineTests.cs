@@ -14,27 +14,15 @@ namespace PluginTests
 {
     public class OfflineTests : Session
     {
-        private static readonly string CacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PleasantKeePass");
+        private static readonly string CacheDir = Path.Combine(AppData, "PleasantKeePass");
 
-        private void ClickItem(string text) => Post(() => Main.MainMenu.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
-
-        private bool ItemShown(string text) => Ui(() => Main.MainMenu.Items.Cast<ToolStripItem>().First(i => i.Text == text).Available);
-
-        /// <summary>Answers the open message box by its button's text (Mono's Yes button carries no DialogResult).</summary>
-        private string Answer(string button)
-        {
-            var text = WaitMessageBox();
-            var box = WaitForm("MessageBoxForm");
-            Post(() => box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick());
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
-            return text;
-        }
+        private void ClickItem(string text) => Post(() => Item(Main.MainMenu.Items, text).PerformClick());
 
         /// <summary>Disconnect/Cache..., Yes, then the offline password and its confirmation.</summary>
         private Form GoOffline(string password, string confirm = null)
         {
             ClickItem("Disconnect/Cache...");
-            Answer("Yes");
+            AnswerMessageBox(DialogResult.Yes);
             var form = WaitForm("PasswordServerWorkOfflineForm");
             SetText(form, "txtPassword", password);
             SetText(form, "txtConfirmPassword", confirm ?? password);
@@ -52,10 +40,7 @@ namespace PluginTests
 
         private void SignInAndGoOffline(Action<JsonNode> edit = null)
         {
-            StartServer(edit);
-            StartHost();
-            SignIn("alice", "alice123");
-            WaitForTree();
+            Start("alice", edit);
             GoOffline("Offline1pw");
             WaitUntil(() => ItemShown("Working Offline"), "offline mode");
         }
@@ -107,13 +92,10 @@ namespace PluginTests
         [Test]
         public void P16_CancelledViewOfflineCommentStaysOnline()
         {
-            StartServer(d => d["Users"][1]["Rights"][0]["CommentActions"] = new JsonArray("ViewOffline"));
-            StartHost();
-            SignIn("alice", "alice123");
-            WaitForTree();
+            Start("alice", d => d["Users"][1]["Rights"][0]["CommentActions"] = new JsonArray("ViewOffline"));
             GoOffline("Offline1pw");
-            Click(WaitForm("UsageCommentForm"), "CancelButton");
-            Assert.Equal("User cannot sync passwords offline without submitting a usage comment.  Operation cancelled.", Answer("OK"));
+            Comment(null);
+            Assert.Equal("User cannot sync passwords offline without submitting a usage comment.  Operation cancelled.", AnswerMessageBox());
 
             Assert.False(ItemShown("Working Offline"));
             Assert.True(ItemShown("Disconnect/Cache..."));
@@ -141,7 +123,7 @@ namespace PluginTests
             Assert.True(ItemShown("Working Offline"));
             Assert.Equal("M4il-Secret", Password("Mail"));
             Post(() => Password("db01"));
-            Assert.Equal("User does not have access to view or copy password, data will be invalid", Answer("OK"));
+            Assert.Equal("User does not have access to view or copy password, data will be invalid", AnswerMessageBox());
             Ui(() => Main.SelectEntry(Entry("Mail")));
             Post(() => Main.EditEntry());
             var form = WaitForm("PwEntryForm");
@@ -167,8 +149,8 @@ namespace PluginTests
             Reconnect();
             StopServer();
             Post(() => Main.RefreshDatabase());
-            Assert.StartsWith("Connection to Pleasant Password Server was lost.", Answer("OK"));
-            Assert.StartsWith("KeePass was unable to connect to Password Server.", Answer("Yes"));
+            Assert.StartsWith("Connection to Pleasant Password Server was lost.", AnswerMessageBox());
+            Assert.StartsWith("KeePass was unable to connect to Password Server.", AnswerMessageBox(DialogResult.Yes));
             OpenCache("Offline1pw");
             WaitUntil(() => ItemShown("Working Offline"), "offline mode");
             Assert.Equal("M4il-Secret", Password("Mail"));
@@ -177,42 +159,36 @@ namespace PluginTests
         [Test]
         public void P28_ConnectionLostWithoutCacheQuits()
         {
-            StartServer();
-            StartHost();
-            SignIn("alice", "alice123");
-            WaitForTree();
+            Start("alice");
             StopServer();
             var main = Main;
             Post(() => Main.RefreshDatabase());
-            Assert.StartsWith("Connection to Pleasant Password Server was lost.", Answer("OK"));
+            Assert.StartsWith("Connection to Pleasant Password Server was lost.", AnswerMessageBox());
             WaitUntil(() => main.IsDisposed && Main == null, "the host to quit");
         }
 
         [Test]
         public void OfflinePasswordPolicyCountsUtf8BytesPerClass()
         {
-            StartServer(d =>
+            Start("alice", d =>
             {
                 d["OfflinePasswordPolicy"]["PasswordMaxLength"] = 12;
                 d["OfflinePasswordPolicy"]["PasswordMinSpecial"] = 1;
             });
-            StartHost();
-            SignIn("alice", "alice123");
-            WaitForTree();
             var form = GoOffline("Ab1!xyz");
             // Too short, too long in bytes (11 characters, 13 bytes), then lower, upper ("Ä" is none), digit and special missing.
             foreach (var weak in new[] { "Ab1!vwxyzéé", "AB1!WXYZ", "Äb1!wxyz", "Abc!wxyz", "Ab12wxyz" })
             {
-                Assert.Equal("Please ensure that the password satisfies the user's password policy.", Answer("OK"));
+                Assert.Equal("Please ensure that the password satisfies the user's password policy.", AnswerMessageBox());
                 SetText(form, "txtPassword", weak);
                 SetText(form, "txtConfirmPassword", weak);
                 Click(form, "btnWorkOffline");
             }
-            Assert.Equal("Please ensure that the password satisfies the user's password policy.", Answer("OK"));
+            Assert.Equal("Please ensure that the password satisfies the user's password policy.", AnswerMessageBox());
             // 7 characters are 8 bytes: long enough, but the confirmation differs.
             SetText(form, "txtPassword", "Ab1!xyé");
             Click(form, "btnWorkOffline");
-            Assert.Equal("Please ensure that the password and confirmation fields match.", Answer("OK"));
+            Assert.Equal("Please ensure that the password and confirmation fields match.", AnswerMessageBox());
             SetText(form, "txtConfirmPassword", "Ab1!xyé");
             Click(form, "btnWorkOffline");
             WaitUntil(() => ItemShown("Working Offline"), "offline mode");
@@ -227,12 +203,12 @@ namespace PluginTests
             foreach (var (password, server) in new[] { ("Offline1px", ServerUrl), ("Offline1pw", ServerUrl.Replace("127.0.0.1", "localhost")) })
             {
                 Post(() => Main.RefreshDatabase());
-                Answer("OK");
-                Answer("Yes");
+                AnswerMessageBox();
+                AnswerMessageBox(DialogResult.Yes);
                 var form = WaitForm("PasswordServerWorkOfflineForm");
                 SetText(form, "txtServer", server);
                 OpenCache(password);
-                Assert.Equal("User alice cannot login offline:\nCould not open cache.  Please make sure your username and password are correct.", Answer("OK"));
+                Assert.Equal("User alice cannot login offline:\nCould not open cache.  Please make sure your username and password are correct.", AnswerMessageBox());
             }
             Assert.False(ItemShown("Working Offline"));
         }
@@ -240,12 +216,9 @@ namespace PluginTests
         [Test]
         public void ExpiredCacheIsRefusedAndCleared()
         {
-            StartServer(d => d["OfflineExpiryDays"] = -1);
-            StartHost();
-            SignIn("alice", "alice123");
-            WaitForTree();
+            Start("alice", d => d["OfflineExpiryDays"] = -1);
             GoOffline("Offline1pw");
-            Assert.Equal("User alice cannot login offline:\nThe offline backup is expired and cannot be opened\nOffline data will be removed", Answer("OK"));
+            Assert.Equal("User alice cannot login offline:\nThe offline backup is expired and cannot be opened\nOffline data will be removed", AnswerMessageBox());
             Assert.False(File.Exists(Path.Combine(CacheDir, "CacheFile.kdbx")) || File.Exists(Path.Combine(CacheDir, "OfflineConfig.bin")));
         }
 
@@ -258,7 +231,7 @@ namespace PluginTests
             var login = WaitForm("PasswordServerBrowserLoginForm");
             File.Delete(Path.Combine(CacheDir, "CacheFile.kdbx"));
             Click(login, "btnWorkOffline2");
-            Assert.Equal("Could not find cache. Please connect to the server and cache your data.", Answer("OK"));
+            Assert.Equal("Could not find cache. Please connect to the server and cache your data.", AnswerMessageBox());
             WaitUntil(() => WaitForm("PasswordServerBrowserLoginForm") != login, "the login form again");
         }
 
@@ -269,7 +242,7 @@ namespace PluginTests
             StartServer(d => d["ClientConfigs"]["KeePass"]["ConfigXml"] = enforced);
             StartHost();
             SignIn("alice", "alice123");
-            Answer("OK");
+            AnswerMessageBox();
             SignIn("alice", "alice123", false);
             WaitForTree();
             GoOffline("Offline1pw");
@@ -281,7 +254,7 @@ namespace PluginTests
             Click(WaitForm("PasswordServerBrowserLoginForm"), "btnWorkOffline2");
             OpenCache("Offline1pw");
             var main = Main;
-            Assert.Equal("Config file is invalid, keepass will restart with a valid config file", Answer("OK"));
+            Assert.Equal("Config file is invalid, keepass will restart with a valid config file", AnswerMessageBox());
             WaitUntil(() => Main != null && Main != main, "the host to restart");
             Assert.Equal(enforced, File.ReadAllText(config));
         }

@@ -5,11 +5,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using KeePass.Forms;
 using KeePassLib;
+using PassMan.Client;
 
 namespace PluginTests
 {
@@ -20,6 +24,10 @@ namespace PluginTests
     public class Session : IDisposable
     {
         public static readonly string RepoRoot = FindRepoRoot();
+        public static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        /// <summary>Folders and an entry of the data file.</summary>
+        public static readonly Guid Web = new Guid("f0000000-0000-0000-0000-000000000001"), Servers = new Guid("f0000000-0000-0000-0000-000000000003"),
+            Mail = new Guid("e0000000-0000-0000-0000-000000000001");
         public string ServerUrl;
         public string DataFile;
         private Process _server;
@@ -166,8 +174,26 @@ namespace PluginTests
                 // Mono's message box buttons carry no DialogResult: they are told apart by their text.
                 buttons.First(b => b != null && b.Text.Replace("&", "") == answer.ToString()).PerformClick();
             });
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
+            WaitClosed(box);
             return text;
+        }
+
+        /// <summary>Waits until the form has closed.</summary>
+        public void WaitClosed(Form form) => WaitUntil(() => Ui(() => form.IsDisposed || !form.Visible), form.GetType().Name + " to close");
+
+        /// <summary>Clicks the form's button and waits until the form has closed.</summary>
+        public void Close(Form form, string button)
+        {
+            Click(form, button);
+            WaitClosed(form);
+        }
+
+        /// <summary>Answers the usage comment form: OK with the text, or Cancel when it is null.</summary>
+        public void Comment(string text)
+        {
+            var form = WaitForm("UsageCommentForm");
+            if (text != null) SetText(form, "UsageCommentText", text);
+            Close(form, text != null ? "OkButton" : "CancelButton");
         }
 
         /// <summary>Signs in on the login form through the browser's Basic prompt.</summary>
@@ -185,6 +211,28 @@ namespace PluginTests
             Click(prompt, "btnOK");
         }
 
+        /// <summary>Starts the server (its data changed by <paramref name="edit"/>) and the host, signs the user in and waits for the tree.</summary>
+        public PwGroup Start(string user = "admin", Action<JsonNode> edit = null)
+        {
+            StartServer(edit);
+            StartHost();
+            SignIn(user, user + "123");
+            return WaitForTree();
+        }
+
+        /// <summary>A client of the test's own, signed in to the server as the browser would, to read and change what the server holds.</summary>
+        public PassManClient Api(string user, string password = null)
+        {
+            var client = new PassManClient("{00000000-0000-0000-0000-000000000000}", "T", "Test", "kp4pps://callback", () => false) { ServerUrl = ServerUrl };
+            var verifier = Guid.NewGuid().ToString("N");
+            var request = (HttpWebRequest)WebRequest.Create(client.GetAuthorizeUrl(Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(verifier))), "s"));
+            request.AllowAutoRedirect = false;
+            request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + (password ?? user + "123")));
+            using (var response = request.GetResponse())
+                client.GetAccessToken(Uri.UnescapeDataString(Regex.Match(response.Headers["Location"], "code=([^&]+)").Groups[1].Value), verifier);
+            return client;
+        }
+
         public PwDatabase Db => Ui(() => Main.DocumentManager.ActiveDocument?.Database);
 
         /// <summary>Waits until the main window shows the server's tree.</summary>
@@ -197,6 +245,17 @@ namespace PluginTests
         public PwGroup Group(string name) => Ui(() => Db.RootGroup.GetGroups(true).First(g => g.Name == name));
 
         public PwEntry Entry(string title) => Ui(() => Db.RootGroup.GetEntries(true).First(e => e.Strings.Get(PwDefs.TitleField).ReadString() == title));
+
+        public static ToolStripItem Item(ToolStripItemCollection items, string text) => items.Cast<ToolStripItem>().First(i => i.Text == text);
+
+        /// <summary>The items of the main menu's Password Server menu (read on the UI thread).</summary>
+        public static ToolStripItemCollection ServerMenu => ((ToolStripMenuItem)Item(Main.MainMenu.Items, "Password Server")).DropDownItems;
+
+        /// <summary>Whether the main menu shows the item.</summary>
+        public bool ItemShown(string text) => Ui(() => Item(Main.MainMenu.Items, text).Available);
+
+        /// <summary>The plug-in's client configuration file.</summary>
+        public static string ClientConfig() => File.ReadAllText(Directory.GetFiles(AppData, "PasswordServerClientConfiguration.xml", SearchOption.AllDirectories).Single());
 
         /// <summary>The open windows, for a failed test's output.</summary>
         public string Describe() => _marshal == null ? "" : string.Join("\n", Ui(() => Application.OpenForms.Cast<Form>()

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using KeePassLib;
@@ -12,10 +11,7 @@ namespace PluginTests
         [Test]
         public void P1_SignInLoadsTheUsersTreeWithBlankPasswords()
         {
-            StartServer();
-            StartHost();
-            SignIn("alice", "alice123");
-            var root = WaitForTree();
+            var root = Start("alice");
 
             var names = Ui(() => root.GetGroups(true).Select(g => g.Name).ToList());
             Assert.Contains("Web", names);
@@ -24,7 +20,7 @@ namespace PluginTests
             Assert.All(Ui(() => root.GetEntries(true).ToList()), e => Assert.Equal("", Ui(() => e.Strings.Get(PwDefs.PasswordField)?.ReadString() ?? "")));
             var title = (string)typeof(PasswordServerPluginExt).GetField("TitleBar", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Assert.Equal(title, Ui(() => Main.Text));
-            var config = File.ReadAllText(Directory.GetFiles(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PasswordServerClientConfiguration.xml", SearchOption.AllDirectories).Single());
+            var config = ClientConfig();
             Assert.Contains("<UserName>alice</UserName>", config);
             Assert.Contains(ServerUrl.TrimEnd('/'), config);
         }

@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Security;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using KeePassLib;
 using PassMan.Client.ServiceModels;
@@ -19,29 +16,6 @@ namespace PluginTests
     /// <summary>P23-P27: import, export, attachments, lock and unlock, custom icons.</summary>
     public class TransferTests : Session
     {
-        /// <summary>A client of our own, signed in as the browser would, to read what the server holds.</summary>
-        private PassManClient ServerAs(string user)
-        {
-            var client = new PassManClient("{00000000-0000-0000-0000-000000000000}", "T1", "Test", "kp4pps://callback", () => true) { ServerUrl = ServerUrl };
-            var verifier = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-            string challenge;
-            using (var sha = SHA256.Create()) challenge = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(verifier)));
-            var request = (HttpWebRequest)WebRequest.Create(client.GetAuthorizeUrl(challenge, "t"));
-            request.AllowAutoRedirect = false;
-            request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + user + "123"));
-            using (var response = (HttpWebResponse)request.GetResponse())
-                client.GetAccessToken(Regex.Match(response.Headers[HttpResponseHeader.Location], "code=([^&]+)").Groups[1].Value, verifier);
-            return client;
-        }
-
-        private void Start(string user = "admin", Action<JsonNode> edit = null)
-        {
-            StartServer(edit);
-            StartHost();
-            SignIn(user, user + "123");
-            WaitForTree();
-        }
-
         private const string Common = " Icon='0' CustomIcon='00000000000000000000000000000000' Created='0' Modified='0' Expires='false' ExpiryTime='0'";
 
         private static string G(string name, params string[] items) =>
@@ -60,46 +34,6 @@ namespace PluginTests
             return path;
         }
 
-        /// <summary>
-        /// Closes the host's windows, topmost first (a window under a modal dialog does not close), and waits for the host
-        /// to dispose them, so no control is left to a finalizer after GDI+ has shut down.
-        /// </summary>
-        public override void Dispose()
-        {
-            try
-            {
-                WaitUntil(() =>
-                {
-                    if (Main == null) return true;
-                    Post(() => Application.OpenForms.Cast<Form>().LastOrDefault()?.Close());
-                    return false;
-                }, "the host to close", 10000);
-            }
-            finally
-            {
-                base.Dispose();
-            }
-        }
-
-        private static readonly Guid Web = new Guid("f0000000-0000-0000-0000-000000000001"), Servers = new Guid("f0000000-0000-0000-0000-000000000003");
-
-        /// <summary>Clicks the button and waits until the dialog has closed and the UI thread has carried on.</summary>
-        private void Close(Form form, string button)
-        {
-            Click(form, button);
-            WaitUntil(() => Ui(() => !form.Visible), form.Name + " to close");
-        }
-
-        /// <summary>Answers an OK-only message box (under Mono its button has no DialogResult) and returns its text.</summary>
-        private string Ok()
-        {
-            var text = WaitMessageBox();
-            var box = WaitForm("MessageBoxForm");
-            Post(() => ((Button[])box.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box))[0].PerformClick());
-            WaitUntil(() => Ui(() => box.IsDisposed || !box.Visible), "the message box to close");
-            return text;
-        }
-
         /// <summary>The folder's entries, then its subfolders with their entries, as the server holds them.</summary>
         private string Names(PassManClient server, Guid folder)
         {
@@ -108,7 +42,7 @@ namespace PluginTests
         }
 
         /// <summary>The items of the Password Server menu that are shown.</summary>
-        private string[] ShownItems => Ui(() => Main.MainMenu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Password Server").DropDownItems.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text).ToArray());
+        private string[] ShownItems => Ui(() => ServerMenu.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text).ToArray());
 
         [Test]
         public void P23_ImportListsBadNamesFixesThemOnOkAndCreatesEverythingOnTheServer()
@@ -122,7 +56,7 @@ namespace PluginTests
                 Ui(() => ((ListView)Find(form, "ErrorsListView")).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray()));
             Close(form, "OkButton");
 
-            var server = ServerAs("admin");
+            var server = Api("admin");
             Assert.Equal("Mail,x\\y,Shops(Book shop),A\\B(In A),<Unnamed>()", Names(server, Web));
             var unnamed = server.GetCredentialGroup(Web).Children.Single(c => c.Name == "<Unnamed>");
             Assert.Equal("Deep", unnamed.Children.Single(c => c.Name == "Sub").Credentials.Single().Name);
@@ -134,7 +68,7 @@ namespace PluginTests
         public void P23_AnImportThatIsCancelledRefusedOrTooLargeLeavesTheServerAsItWas()
         {
             Start("alice");
-            var server = ServerAs("admin");
+            var server = Api("admin");
             Ui(() => Main.SelectGroup(Group("Web")));
             var file = ImportFile(E("ok"), G("A/B", E("In A")));
             Post(() => Main.ImportFile(file));
@@ -144,13 +78,13 @@ namespace PluginTests
             // An attachment over the server's limit anywhere stops the whole import before anything is sent.
             file = ImportFile(E("small"), G("F", E("big", new string('x', 1024 * 1024 + 1))));
             Post(() => Main.ImportFile(file));
-            Assert.Contains("maximum allowable size of 1MB", Ok());
+            Assert.Contains("maximum allowable size of 1MB", AnswerMessageBox());
 
             // A refused item stops the rest of the import.
             Ui(() => Main.SelectGroup(Group("Servers")));
             file = ImportFile(E("first"), E("second"));
             Post(() => Main.ImportFile(file));
-            Assert.Contains("lacks the Add right", Ok());
+            Assert.Contains("lacks the Add right", AnswerMessageBox());
             WaitUntil(() => Ui(() => Group("Servers").Entries.UCount == 1), "the tree to be reloaded without the import");
 
             Assert.Equal("Mail,Shops(Book shop)", Names(server, Web));
@@ -166,7 +100,7 @@ namespace PluginTests
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
             Ui(() => Main.ExportGroup(file));
 
-            var content = ServerAs("admin").GetAttachments(new Guid("e0000000-0000-0000-0000-000000000001")).Single().FileData;
+            var content = Api("admin").GetAttachments(Mail).Single().FileData;
             Assert.Contains("<Binary Key=\"readme.txt\" Protected=\"false\">" + Convert.ToBase64String(content) + "</Binary>", File.ReadAllText(file));
         }
 
@@ -188,7 +122,7 @@ namespace PluginTests
             Ui(() => Main.LockWorkspace());
             Assert.Equal(new[] { "Go To Admin Website..." }, ShownItems);
             Assert.Equal(0, TokenLength());
-            ServerAs("admin").AddCredentialGroup(new SCredentialGroup { Name = "Added while locked", ParentId = new Guid("f0000000-0000-0000-0000-000000000000") });
+            Api("admin").AddCredentialGroup(new SCredentialGroup { Name = "Added while locked", ParentId = new Guid("f0000000-0000-0000-0000-000000000000") });
 
             Post(() => Main.UnlockWorkspace());
             SignIn("admin", "admin123", false);
@@ -247,7 +181,7 @@ namespace PluginTests
             var png = Png();
             InIconPicker(p => p.AddCustomIcon(png));
             var icon = Ui(() => Db.CustomIcons.Single());
-            var fields = ServerAs("admin").GetDatabaseHierarchy().CustomApplicationFields;
+            var fields = Api("admin").GetDatabaseHierarchy().CustomApplicationFields;
             Assert.Equal(Convert.ToBase64String(icon.ImageDataPng), fields["CustomIcon:" + new Guid(icon.Uuid.UuidBytes)]);
         }
 
@@ -269,7 +203,7 @@ namespace PluginTests
                 ((ListBox)Find(p, "m_lbCustomIcons")).SelectedIndex = 0;
                 p.RemoveCustomIcon();
             });
-            Assert.DoesNotContain(ServerAs("admin").GetDatabaseHierarchy().CustomApplicationFields.Keys, k => k.StartsWith("CustomIcon:"));
+            Assert.DoesNotContain(Api("admin").GetDatabaseHierarchy().CustomApplicationFields.Keys, k => k.StartsWith("CustomIcon:"));
         }
     }
 }
