@@ -204,7 +204,8 @@ namespace Microsoft.Web.WebView2.Core
                     var e = new CoreWebView2WebResourceRequestedEventArgs();
                     if (filters.Any(f => Regex.IsMatch(uri.AbsoluteUri, "^" + Regex.Escape(f.Key).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase)))
                         WebResourceRequested?.Invoke(this, e);
-                    response = await Task.Run(() => Send(uri, e.Request.Headers.Values, authorization));
+                    var ui = SynchronizationContext.Current;
+                    response = await Task.Run(() => Send(uri, e.Request.Headers.Values, authorization, ui));
                     if (id != navigation)
                         return;
                     if (response.Status != 401 || !Regex.IsMatch(response.Challenge ?? "", @"\bBasic\b", RegexOptions.IgnoreCase))
@@ -253,10 +254,22 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>Runs on a worker thread.</summary>
-        private Response Send(Uri uri, Dictionary<string, string> headers, string authorization)
+        private Response Send(Uri uri, Dictionary<string, string> headers, string authorization, SynchronizationContext ui)
         {
             var request = (HttpWebRequest)WebRequest.Create(uri);
+            // As a real browser raises its certificate events on the UI thread, the process's certificate
+            // check (with any dialog it shows) runs there rather than on this worker thread.
+            var check = ServicePointManager.ServerCertificateValidationCallback;
+            if (check != null)
+                request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                {
+                    var accepted = false;
+                    ui.Send(_ => accepted = check(sender, certificate, chain, errors), null);
+                    return accepted;
+                };
             request.AllowAutoRedirect = false;
+            // A real browser has its own connections; the program's own requests must not reuse them.
+            request.ConnectionGroupName = "WebView2";
             request.CookieContainer = environment.Cookies;
             foreach (var header in headers)
                 request.Headers[header.Key] = header.Value;
