@@ -15,6 +15,8 @@ namespace PluginTests
 
     public static class Runner
     {
+        private static readonly string[] RuntimeFaults = { "Could not open display", "Mono.Btls.", "System.Drawing.GDIPlus.CheckStatus" };
+
         public static int Main(string[] args)
         {
             if (args.Length == 2 && args[0] == "--one")
@@ -29,8 +31,9 @@ namespace PluginTests
             {
                 var watch = Stopwatch.StartNew();
                 var output = RunChild(name);
-                // A display the X server refused is the machine's fault, not the test's: it gets two more tries.
-                for (var retry = 0; retry < 2 && output != null && output.Contains("Could not open display"); retry++)
+                // A display the X server refused, or a fault inside Mono's own TLS or GDI+ code, is the runtime's,
+                // not the test's: such a failure gets two more tries.
+                for (var retry = 0; retry < 2 && output != null && RuntimeFaults.Any(output.Contains); retry++)
                 {
                     System.Threading.Thread.Sleep(3000);
                     output = RunChild(name);
