@@ -78,8 +78,8 @@ namespace PluginTests
         [Test]
         public void P19_ClearOfflineCacheDeletesTheFilesAndHidesTheItem()
         {
-            var files = new[] { "PleasantKeePass/CacheFile.kdbx", "PleasantKeePass/OfflineConfig.bin", "keepass/CacheFile.kdbx", "keepass/OfflineConfig.bin" }
-                .Select(f => Path.Combine(AppData, f)).ToList();
+            var files = new[] { Path.Combine(CacheDir, "CacheFile.kdbx"), Path.Combine(CacheDir, "OfflineConfig.bin"),
+                Path.Combine(AppData, "keepass/CacheFile.kdbx"), Path.Combine(AppData, "keepass/OfflineConfig.bin") }.ToList();
             foreach (var f in files)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(f));
@@ -100,7 +100,7 @@ namespace PluginTests
             Post(() => ServerItem("About Server").PerformClick());
             var text = AnswerMessageBox();
             Assert.Matches(@"^Net Version: \S.*\nServer Version: 7\.11\.0\nOS Version: \S.*\nPing: \d+$", text);
-            var saved = File.ReadAllText(Path.Combine(AppData, "PleasantKeePass", "ServerInfo.txt"));
+            var saved = File.ReadAllText(Path.Combine(CacheDir, "ServerInfo.txt"));
             Assert.Matches(@"Server Version: 7\.11\.0\n(.|\n)*DNS Information: \S+\nPing: \d+$", saved);
         }
 

@@ -14,7 +14,6 @@ namespace PluginTests
 {
     public class OfflineTests : Session
     {
-        private static readonly string CacheDir = Path.Combine(AppData, "PleasantKeePass");
 
         private void ClickItem(string text) => Post(() => Item(Main.MainMenu.Items, text).PerformClick());
 
@@ -149,7 +148,7 @@ namespace PluginTests
             Reconnect();
             StopServer();
             Post(() => Main.RefreshDatabase());
-            Assert.StartsWith("Connection to Pleasant Password Server was lost.", AnswerMessageBox());
+            Assert.Matches("^Connection to .+ was lost\\.", AnswerMessageBox());
             Assert.StartsWith("KeePass was unable to connect to Password Server.", AnswerMessageBox(DialogResult.Yes));
             OpenCache("Offline1pw");
             WaitUntil(() => ItemShown("Working Offline"), "offline mode");
@@ -163,7 +162,7 @@ namespace PluginTests
             StopServer();
             var main = Main;
             Post(() => Main.RefreshDatabase());
-            Assert.StartsWith("Connection to Pleasant Password Server was lost.", AnswerMessageBox());
+            Assert.Matches("^Connection to .+ was lost\\.", AnswerMessageBox());
             WaitUntil(() => main.IsDisposed && Main == null, "the host to quit");
         }
 

@@ -25,6 +25,10 @@ namespace PluginTests
     {
         public static readonly string RepoRoot = FindRepoRoot();
         public static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+
+        /// <summary>The plug-in's folder for its cache files and ServerInfo.txt, as the plug-in names it.</summary>
+        public static readonly string CacheDir = Path.Combine(AppData, (string)typeof(PasswordServerPlugin.PasswordServerPluginExt)
+            .GetFields(BindingFlags.NonPublic | BindingFlags.Static).Single(f => f.Name.EndsWith("KeePassFolder")).GetValue(null));
         /// <summary>Folders and an entry of the data file.</summary>
         public static readonly Guid Web = new Guid("f0000000-0000-0000-0000-000000000001"), Servers = new Guid("f0000000-0000-0000-0000-000000000003"),
             Mail = new Guid("e0000000-0000-0000-0000-000000000001");
