@@ -200,15 +200,20 @@ namespace PluginTests
             Close(form, text != null ? "OkButton" : "CancelButton");
         }
 
+        /// <summary>Types the server on the login form and presses Continue; returns the login form.</summary>
+        public Form ContinueToServer()
+        {
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            SetText(login, "txtServer", ServerUrl);
+            Click(login, "btnContinue");
+            return login;
+        }
+
         /// <summary>Signs in on the login form through the browser's Basic prompt.</summary>
         public void SignIn(string user, string password, bool typeServer = true)
         {
-            var login = WaitForm("PasswordServerBrowserLoginForm");
             if (typeServer)
-            {
-                SetText(login, "txtServer", ServerUrl);
-                Click(login, "btnContinue");
-            }
+                ContinueToServer();
             var prompt = WaitForm("BasicAuthPrompt");
             SetText(prompt, "txtUserName", user);
             SetText(prompt, "txtPassword", password);

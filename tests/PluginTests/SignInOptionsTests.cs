@@ -160,9 +160,7 @@ namespace PluginTests
         {
             StartServer(scheme: "https");
             StartHost();
-            var login = WaitForm("PasswordServerBrowserLoginForm");
-            SetText(login, "txtServer", ServerUrl);
-            Click(login, "btnContinue");
+            var login = ContinueToServer();
             AnswerCertificateQuestionsUntil("BasicAuthPrompt");
             SignIn("alice", "alice123", false);
             AnswerCertificateQuestionsUntil("MainForm");
@@ -182,9 +180,7 @@ namespace PluginTests
         {
             StartServer(scheme: "https");
             StartHost();
-            var login = WaitForm("PasswordServerBrowserLoginForm");
-            SetText(login, "txtServer", ServerUrl);
-            Click(login, "btnContinue");
+            var login = ContinueToServer();
             Press(WaitForm("SslErrorForm"), "NoButton");
             WaitUntil(() => Ui(() => Find(login, "lblStatus").Text) == "An error has occured. Please retry...", "the refused connection");
 

@@ -40,9 +40,7 @@ namespace PluginTests
         {
             StartServer();
             StartHost();
-            var login = WaitForm("PasswordServerBrowserLoginForm");
-            SetText(login, "txtServer", ServerUrl);
-            Click(login, "btnContinue");
+            var login = ContinueToServer();
             Click(WaitForm("BasicAuthPrompt"), "btnCancel");
             WaitUntil(() => Ui(() => Find(login, "lblStatus").Text) == "An error has occured. Please retry...", "the login form's error");
             Assert.True(IsOpen("PasswordServerBrowserLoginForm"));
