@@ -17,7 +17,17 @@ namespace PassMan.Client
 	public class PassManClient
 	{
         private SecureString _accessToken;
-        private readonly string _clientCertThumbprint;
+        private string _clientCertThumbprint;
+
+        /// <summary>
+        /// Thumbprint of the client certificate sent with every request. A sign-in may choose
+        /// another one than the client was built with.
+        /// </summary>
+        public string ClientCertThumbprint
+        {
+            get { return _clientCertThumbprint; }
+            set { _clientCertThumbprint = value; }
+        }
  
         private const string AuthorizePath               = "oauth2/authorize";
         private const string TokenPath                   = "oauth2/token";

@@ -3522,6 +3522,7 @@ namespace PasswordServerPlugin
                     }
 
                     _client.Cookies = loginForm.BrowserCookies;
+                    _client.ClientCertThumbprint = loginForm.ClientCertificateThumbprint;
                     _client.GetAccessToken(loginForm.AuthCode, loginForm.CodeVerifier);
 
                     SAccountInfo accountInfo = null;

@@ -74,6 +74,8 @@ namespace PasswordServer
             builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h =>
             {
                 h.ServerCertificate = SelfSignedCertificate();
+                // The browser holds the handshake open while the user answers the certificate questions.
+                h.HandshakeTimeout = TimeSpan.FromMinutes(10);
                 if (s.D.RequireClientCertificate)
                 {
                     h.ClientCertificateMode = ClientCertificateMode.AllowCertificate;

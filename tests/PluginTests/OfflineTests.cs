@@ -167,6 +167,20 @@ namespace PluginTests
         }
 
         [Test]
+        public void P28_ConnectionLostDuringCopyPasswordWithoutCacheQuitsAfterTheErrorBox()
+        {
+            Start("alice");
+            var pe = Entry("Mail");
+            Ui(() => Main.SelectEntry(pe));
+            StopServer();
+            var main = Main;
+            Post(() => Main.CopyPassword());
+            Assert.Matches("^Connection to .+ was lost\\.", AnswerMessageBox());
+            AnswerMessageBox();
+            WaitUntil(() => main.IsDisposed && Main == null, "the host to quit");
+        }
+
+        [Test]
         public void OfflinePasswordPolicyCountsUtf8BytesPerClass()
         {
             Start("alice", d =>

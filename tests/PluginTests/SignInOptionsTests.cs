@@ -6,7 +6,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using PasswordServerPlugin;
 using Xunit;
@@ -87,7 +86,7 @@ namespace PluginTests
         }
 
         [Test]
-        public void P2_ClientCertificateThumbprintIsCheckedSavedAndSentOnTheNextStart()
+        public void P2_ClientCertificateThumbprintIsCheckedSavedAndSentFromTheFirstSignIn()
         {
             // A client certificate with its key in the user's store, valid (its own issuer trusted, below): Mono keeps
             // the key and the trusted roots apart from the store, hence certmgr and cert-sync.
@@ -101,8 +100,7 @@ namespace PluginTests
             store.Close();
             // The server's certificate is trusted here (Mono still finds its name wrong for 127.0.0.1, asked once and pinned),
             // so the client certificate's handshakes ask nothing: a question there lets Mono's TLS lose the client key to the GC.
-            var port = FreePort();
-            StartServer(scheme: "https", port: port);
+            StartServer(d => d["RequireClientCertificate"] = true, "https");
             TrustServerCertificate();
             StartHost();
 
@@ -124,13 +122,7 @@ namespace PluginTests
             WaitForTree();
             Assert.Equal(cert.Thumbprint, PasswordServerClientConfiguration.Load().ClientCertThumbprint);
 
-            // Now the server requires a client certificate: the next start signs in with the saved one.
-            StopServer();
-            var data = JsonNode.Parse(File.ReadAllText(DataFile));
-            data["RequireClientCertificate"] = true;
-            File.WriteAllText(DataFile, data.ToJsonString());
-            StartServer(scheme: "https", port: port);
-            TrustServerCertificate();
+            // The next start signs in with the saved one.
             Ui(() => Main.RestartApplication());
             AnswerCertificateQuestionsUntil("BasicAuthPrompt");
             SignIn("alice", "alice123", false);

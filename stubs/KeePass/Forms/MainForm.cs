@@ -275,6 +275,8 @@ namespace KeePass.Forms
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "KeePass", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // Under Mono the Close that ExitApplication posted has no effect while the box is shown.
+                if (IsExiting && !IsDisposed) Close();
             }
         }
 
@@ -300,6 +302,14 @@ namespace KeePass.Forms
         {
             DocumentManager.CreateNewDocument(true).Database.New(IOConnectionInfo.FromPath("Database.kdbx"), new CompositeKey());
             UpdateUI(true, null, true, null, true, null, false);
+        }
+
+        // Mono does not run the Refresh menu item's shortcut: F5 is handled here.
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData != Keys.F5) return base.ProcessCmdKey(ref msg, keyData);
+            RefreshDatabase();
+            return true;
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
