@@ -25,7 +25,7 @@ namespace PassMan.Client
             if (Utf8Parser.TryParse(tokenBytes, out long v, out var bytesConsumed) && tokenBytes.Length == bytesConsumed)
                 return v.ToString();
 
-            var inputString = reader.GetString();
+            var inputString = System.Text.Encoding.UTF8.GetString(tokenBytes.ToArray());
             throw new InvalidOperationException($"'{inputString}' is not a correct expected value!")
             {
                 Source = nameof(LongToStringJsonConverter)

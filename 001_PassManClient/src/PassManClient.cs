@@ -108,7 +108,7 @@ namespace PassMan.Client
             }
         }
 
-        private static DateTimeOffset TokenExpiry { get; set; }
+        private DateTimeOffset TokenExpiry { get; set; }
 
         public void ClearToken(bool clearRefreshToken = false)
         {
@@ -231,7 +231,7 @@ namespace PassMan.Client
                 var queryItems = new Dictionary<string, string> {
                     { "client_id", ClientIdentifier },
                     { "grant_type", "refresh_token"},
-                    { "refresh_token", RefreshToken},
+                    { "refresh_token", WebUtility.UrlEncode(RefreshToken)},
                     { "redirect_uri", WebUtility.UrlEncode(RedirectUrl) },
                 };
                 var url = string.Join("&", queryItems
@@ -257,9 +257,9 @@ namespace PassMan.Client
                 var queryItems = new Dictionary<string, string> {
                     { "client_id", ClientIdentifier },
                     { "grant_type", "authorization_code"},
-                    { "code", authCode},
+                    { "code", WebUtility.UrlEncode(authCode)},
                     { "redirect_uri", WebUtility.UrlEncode(RedirectUrl) },
-                    { "code_verifier", codeVerifier }
+                    { "code_verifier", WebUtility.UrlEncode(codeVerifier) }
                 };
                 var url = string.Join("&", queryItems
                                                .Select(kvp => kvp.Key + "=" + kvp.Value));

@@ -85,7 +85,7 @@ namespace PassMan.Client {
     public new byte[] DownloadData(string url) {
       try {
         if (!String.IsNullOrEmpty(this._cookies)) {
-          this.Headers.Add(HttpRequestHeader.Cookie, _cookies);
+          this.Headers[HttpRequestHeader.Cookie] = _cookies;
         }
 
         return base.DownloadData(url);
@@ -129,7 +129,7 @@ namespace PassMan.Client {
     public new string DownloadString(string address) {
       try {
         if (!String.IsNullOrEmpty(this._cookies)) {
-          this.Headers.Add(HttpRequestHeader.Cookie, _cookies);
+          this.Headers[HttpRequestHeader.Cookie] = _cookies;
         }
 
         return base.DownloadString(address);
@@ -162,7 +162,7 @@ namespace PassMan.Client {
     public new string UploadString(string address, string method, string data) {
       try {
         if (!String.IsNullOrEmpty(this._cookies)) {
-          this.Headers.Add(HttpRequestHeader.Cookie, _cookies);
+          this.Headers[HttpRequestHeader.Cookie] = _cookies;
         }
 
         return base.UploadString(address, method, data);

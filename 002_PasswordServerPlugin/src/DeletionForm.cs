@@ -103,7 +103,10 @@ namespace PasswordServerPlugin
             // the row.
             if (e.Row == 4)
             {
-                e.Graphics.FillRectangle(new SolidBrush(this.ButtonFlowPanel.BackColor), e.CellBounds);
+                using (var brush = new SolidBrush(this.ButtonFlowPanel.BackColor))
+                {
+                    e.Graphics.FillRectangle(brush, e.CellBounds);
+                }
             }
         }
 

@@ -278,8 +278,9 @@ namespace PasswordServerPlugin
         webView21.Show();
         webView21.Focus();
         // CoreWebView2 is null until this task completes, so nothing below may touch it before the
-        // await.
+        // await. It stays null when the runtime version could not be confirmed.
         await coreWebView2InitializationTask;
+        if (webView21.CoreWebView2 == null) return;
 
         //configure webview2 to route all web resource requests through this process
         Uri requestFilterUri = new Uri(Client.ServerUrl);
@@ -308,7 +309,7 @@ namespace PasswordServerPlugin
 
         webView21.CoreWebView2.Navigate(_authorizeUrl);
       }
-      catch (InvalidCastException e)
+      catch (Exception e) when (e is InvalidCastException || e is System.IO.IOException)
       {
         log.Error(e, "Unable to confirm WebView2 runtime version\n");
         MessageBox.Show("Unable to confirm WebView2 runtime version. The runtime package may need to be repaired, updated, or installed. Contact your system administrator to update the runtime, or go to https://developer.microsoft.com/en-us/microsoft-edge/webview2/ to get an installer for the runtime.");
@@ -506,11 +507,11 @@ namespace PasswordServerPlugin
     {
       log.Debug("WebView_Navigating: navigating to Uri (" + e.Uri + ")");
 
-      // Trailing slashes are trimmed from Server so the pattern does not contain a doubled slash.
+      // Trailing slashes are trimmed from the server URL so the pattern does not contain a doubled slash.
       // A match marks the start of the authorization flow, which decides how a failed completion
       // is reported.
       if (System.Text.RegularExpressions.Regex.IsMatch(e.Uri,
-          Server.TrimEnd(new char[] { '/' })+@"\/oauth2\/authorize\?client_id=%7B00000000-0000-0000-0000-000000000000%7D&response_type=code&redirect_uri=kp4pps%3A%2F%2Fcallback&code_challenge=(.*(?=&code_challenge_method))&code_challenge_method=S256&device_id=[0-9a-zA-Z]+&device_name=[0-9a-zA-Z]+&state=[0-9a-zA-Z]+$"))
+          System.Text.RegularExpressions.Regex.Escape(Client.ServerUrl.TrimEnd(new char[] { '/' }))+@"\/oauth2\/authorize\?client_id=%7B00000000-0000-0000-0000-000000000000%7D&response_type=code&redirect_uri=kp4pps%3A%2F%2Fcallback&code_challenge=(.*(?=&code_challenge_method))&code_challenge_method=S256&device_id=[0-9a-zA-Z]+&device_name=[0-9a-zA-Z]+&state=[0-9a-zA-Z]+$"))
       {
         log.Trace($"WebView_Navigating: matched authorization Uri ({e.Uri}). Begining authorization workflow.");
         this.authFlowBegins = true;

@@ -133,7 +133,7 @@ namespace PasswordServerPlugin
         {
             ValidateCachedKeepassDb();
 
-            using (var fs = File.OpenRead(_newDbCachePath))
+            using (var fs = File.Exists(_newDbCachePath) ? File.OpenRead(_newDbCachePath) : File.OpenRead(_dbCachePath))
             {
                 //read db expiry
                 var expiryData = new byte[8];

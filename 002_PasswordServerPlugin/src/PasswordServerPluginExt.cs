@@ -1109,7 +1109,7 @@ namespace PasswordServerPlugin
             }
             catch (UnableToConnectException)
             {
-                _offlineMode = false;
+                _offlineMode = true;
                 return;
             }
             _inOfflineMode = false;
@@ -1193,6 +1193,7 @@ namespace PasswordServerPlugin
             }
 
             // The caption follows the current local favourites group each time the menu opens.
+            _togglefavouriteMenuItem.Visible = true;
             _togglefavouriteMenuItem.Text = EntryIsFavourite(pwEntry) ? RemoveFromFavouritesText : AddToFavouritesText;
         }
 
@@ -4220,11 +4221,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             {
                 sCredentialGroup.CustomApplicationFields.Add("AutoTypeDefaultSequence", group.DefaultAutoTypeSequence);
             }
-            // The IconId field is omitted when the icon is PwIcon.Key.
-            if (group.IconId != PwIcon.Key)
-            {
-                sCredentialGroup.CustomApplicationFields.Add("IconId", ((int)group.IconId).ToString(CultureInfo.InvariantCulture));
-            }
+            sCredentialGroup.CustomApplicationFields.Add("IconId", ((int)group.IconId).ToString(CultureInfo.InvariantCulture));
             if (group.CustomIconUuid != PwUuid.Zero)
             {
                 var id = new Guid(group.CustomIconUuid.UuidBytes);
@@ -4741,11 +4738,9 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
         /// </summary>
         private void RestCallWrapper(Action action, ExceptionHandlerType exceptionHandler = null)
         {
-            // retryLimit is 1, so the loop body runs once. When HandleWebException returns true,
-            // needsRetry is set, but i becomes 2 and the loop ends without rethrowing. The caller
-            // then carries on as if the call had returned, and any value the lambda should have
-            // assigned stays at its initial value.
-            const int retryLimit = 1;
+            // When HandleWebException returns true on the first run, the call is made once more;
+            // a second failure is handled as any other.
+            const int retryLimit = 2;
             var needsRetry = true;
             for (var i = 1; i <= retryLimit && needsRetry == true; i++)
             {
@@ -4839,8 +4834,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                         MessageBox.Show("There was an error completing the request.  Please refer to your KeePass Logs for more information.");
                     }
                     else if (errorResonse.StatusCode == HttpStatusCode.Conflict &&
-                             errorResonse.Headers.Get("X-Pleasant-Client-Conflict")
-                                         .Equals("incompatible_version"))
+                             "incompatible_version".Equals(errorResonse.Headers.Get("X-Pleasant-Client-Conflict")))
                     {
                         MessageBox.Show("The version of Pleasant Password Server is incompatible with this version of KeePass for Pleasant Password Server. Please upgrade to the newest version of Pleasant Password Server.");
                         MainForm.ExitApplication();

@@ -33,6 +33,13 @@ namespace PassManClient.Tests
             var e = Assert.Throws<WebException>(() => client.GetAccountInfo());
             Assert.Equal(401, Status(e));
             Assert.Equal("The access token is missing, expired or unknown.", e.Message);
+
+            // Another client's token is not this one's; a verifier in Base64 reaches the server intact.
+            var other = server.SignIn("bob");
+            Assert.Equal(401, Status(Assert.Throws<WebException>(() => server.NewClient().GetAccountInfo())));
+            const string verifier = "a+b/c=";
+            other.GetAccessToken(Code(other, "alice", "alice123", Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(verifier)))), verifier);
+            Assert.Equal("alice", other.GetAccountInfo().Username);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace PassManClient.Tests
         [Fact]
         public void FractionIsRefused()
         {
-            Assert.ThrowsAny<JsonException>(() => Read("{\"expires_in\": 12.5}"));
+            Assert.Equal("'12.5' is not a correct expected value!", Assert.Throws<InvalidOperationException>(() => Read("{\"expires_in\": 12.5}")).Message);
         }
     }
 }

@@ -11,7 +11,7 @@ using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Client = PassMan.Client.PassManClient;
 
-// PassManClient keeps its token expiry in a static field, so the library tests run one at a time.
+// PassManClient sets the process-wide certificate check, so the library tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PassManClient.Tests

@@ -73,6 +73,12 @@ namespace PluginTests
             Ui(() => Main.RefreshDatabase());
             Assert.Equal("Web", Ui(() => Entry("Router").ParentGroup.Name));
             Assert.True(ItemShown("Disconnect/Cache..."));
+
+            // A server that no longer knows the token is told, not taken as an empty answer.
+            StopServer();
+            StartServer(port: new System.Uri(ServerUrl).Port);
+            Post(() => Main.RefreshDatabase());
+            Assert.Equal("The access token is missing, expired or unknown.", AnswerMessageBox());
         }
 
         [Test]

@@ -134,6 +134,14 @@ namespace PluginTests
         public void P18_ConnectSignsInAgainAndReloadsTheServerTree()
         {
             SignInAndGoOffline();
+            // Closing the sign-in stays offline.
+            ClickItem("Connect...");
+            var login = WaitForm("PasswordServerBrowserLoginForm");
+            Close(WaitForm("BasicAuthPrompt"), "btnCancel");
+            Ui(() => login.Close());
+            WaitUntil(() => !IsOpen("PasswordServerBrowserLoginForm"), "the login form to close");
+            Post(() => Item(ServerMenu, "Go To Admin Website...").PerformClick());
+            Assert.Equal("The administration website cannot be accessed while in offline mode.", AnswerMessageBox());
             Reconnect();
 
             Assert.True(ItemShown("Disconnect/Cache..."));
@@ -186,10 +194,10 @@ namespace PluginTests
             Start("alice", d =>
             {
                 d["OfflinePasswordPolicy"]["PasswordMaxLength"] = 12;
-                d["OfflinePasswordPolicy"]["PasswordMinSpecial"] = 1;
+                d["OfflinePasswordPolicy"]["PasswordMinVariety"] = 4;
             });
             var form = GoOffline("Ab1!xyz");
-            // Too short, too long in bytes (11 characters, 13 bytes), then lower, upper ("Ä" is none), digit and special missing.
+            // Too short, too long in bytes (11 characters, 13 bytes), then lower, upper ("Ä" is none) and digit missing, and no special for the variety of four.
             foreach (var weak in new[] { "Ab1!vwxyzéé", "AB1!WXYZ", "Äb1!wxyz", "Abc!wxyz", "Ab12wxyz" })
             {
                 Assert.Equal("Please ensure that the password satisfies the user's password policy.", AnswerMessageBox());

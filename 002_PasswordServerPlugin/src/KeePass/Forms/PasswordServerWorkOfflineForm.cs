@@ -93,22 +93,26 @@ namespace KeePass.Forms
         return false;
       if (PasswordPolicy.PasswordMaxLength != null && pwBytes.Length > PasswordPolicy.PasswordMaxLength)
         return false;
-      if (pwBytes.Count(x => x >= 0x61 && x <= 0x7a) < PasswordPolicy.PasswordMinLower)
+      var lower = pwBytes.Count(x => x >= 0x61 && x <= 0x7a);
+      if (lower < PasswordPolicy.PasswordMinLower)
         return false;
-      classesMatched++;
-      if (pwBytes.Count(x => x >= 0x41 && x <= 0x5a) < PasswordPolicy.PasswordMinUpper)
+      if (lower > 0) classesMatched++;
+      var upper = pwBytes.Count(x => x >= 0x41 && x <= 0x5a);
+      if (upper < PasswordPolicy.PasswordMinUpper)
         return false;
-      classesMatched++;
-      if (pwBytes.Count(x => x >= 0x30 && x <= 0x39) < PasswordPolicy.PasswordMinDigits)
+      if (upper > 0) classesMatched++;
+      var digits = pwBytes.Count(x => x >= 0x30 && x <= 0x39);
+      if (digits < PasswordPolicy.PasswordMinDigits)
         return false;
-      classesMatched++;
-      if (
+      if (digits > 0) classesMatched++;
+      var special =
         pwBytes.Count(x => x >= 0x21 && x <= 0x2f) +
         pwBytes.Count(x => x >= 0x3a && x <= 0x40) +
         pwBytes.Count(x => x >= 0x5b && x <= 0x60) +
-        pwBytes.Count(x => x >= 0x7b && x <= 0x7e) < PasswordPolicy.PasswordMinSpecial)
+        pwBytes.Count(x => x >= 0x7b && x <= 0x7e);
+      if (special < PasswordPolicy.PasswordMinSpecial)
         return false;
-      classesMatched++;
+      if (special > 0) classesMatched++;
       if (classesMatched < PasswordPolicy.PasswordMinVariety)
         return false;
       return true;
