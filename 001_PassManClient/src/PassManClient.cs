@@ -617,7 +617,7 @@ namespace PassMan.Client
                 return JsonSerializer.Deserialize<int>(webClient.DownloadString(ServiceEndpoint + "/GetDaysTillOfflineExpiry"));
         }
 
-        public System.Collections.Generic.IList<SCredential> GetUserFavourites()
+        public IList<SCredential> GetUserFavourites()
         {
             using(PassManWebClient webClient = GetPassManWebClient())
             {
@@ -684,7 +684,7 @@ namespace PassMan.Client
                         if(!_())
                         {
                             // Don't accept invalid certificates unless the user approves them
-                            if(!_validator()) { throw new System.Security.SecurityException("Certificate was not issued by a trusted issuer."); }
+                            if(!_validator()) { throw new SecurityException("Certificate was not issued by a trusted issuer."); }
 
                             // Store approved certificate in Windows system store
                             X509Store store;

@@ -6,7 +6,7 @@ namespace PassMan.Client {
   /// Action is nullable, so a request can leave out the choice between archiving and deleting.
   /// </summary>
   public class RemoveOpArguments {
-    public Client.DeletionType? Action {
+    public DeletionType? Action {
       get; set;
     }
 
@@ -64,11 +64,11 @@ namespace PassMan.Client.ServiceModels {
     /// <summary>
     /// Subclasses hide this, so when an object is typed as a subclass, its value goes unused.
     /// </summary>
-    public List<Client.ServiceModels.CredentialGroupServiceModel> Children {
+    public List<CredentialGroupServiceModel> Children {
       get; set;
     }
 
-    public List<Client.ServiceModels.CredentialServiceModel> Credentials {
+    public List<CredentialServiceModel> Credentials {
       get; set;
     }
   }
