@@ -234,10 +234,10 @@ namespace PassMan.Client
                     { "refresh_token", WebUtility.UrlEncode(RefreshToken)},
                     { "redirect_uri", WebUtility.UrlEncode(RedirectUrl) },
                 };
-                var url = string.Join("&", queryItems
+                var formData = string.Join("&", queryItems
                                                .Select(kvp => kvp.Key + "=" + kvp.Value));
                 string response;
-                try { response = webClient.UploadString(TokenEndpoint, "POST", url); }
+                try { response = webClient.UploadString(TokenEndpoint, "POST", formData); }
                 catch(WebException e) { throw new PassManAuthException(e.Message, e); }
                 StoreToken(response);
                 return AccessToken;
@@ -261,10 +261,10 @@ namespace PassMan.Client
                     { "redirect_uri", WebUtility.UrlEncode(RedirectUrl) },
                     { "code_verifier", WebUtility.UrlEncode(codeVerifier) }
                 };
-                var url = string.Join("&", queryItems
+                var formData = string.Join("&", queryItems
                                                .Select(kvp => kvp.Key + "=" + kvp.Value));
                 string response;
-                try { 	response = webClient.UploadString(TokenEndpoint, "POST", url); }
+                try { 	response = webClient.UploadString(TokenEndpoint, "POST", formData); }
                 catch(WebException e) { throw new PassManAuthException(e.Message, e); }
                 StoreToken(response);
                 return AccessToken;
@@ -366,19 +366,19 @@ namespace PassMan.Client
 
         private SCredentialGroup GetCredentialGroupFromZip(string manifestName, byte[] zipStreamBytes)
         {
-            var thinerThings = new MemoryStream();
+            var entryContents = new MemoryStream();
             using (var zipToOpen = new MemoryStream(zipStreamBytes))
             {
                 using (var archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read))
                 {
-                    using (Stream enteranceStream = archive.GetEntry("testzip").Open())
+                    using (Stream entryStream = archive.GetEntry("testzip").Open())
                     {
-                        enteranceStream.CopyTo(thinerThings);
+                        entryStream.CopyTo(entryContents);
                     }
                 }
             }
 
-            return JsonSerializer.Deserialize<SCredentialGroup>(Encoding.UTF8.GetString(thinerThings.ToArray()));
+            return JsonSerializer.Deserialize<SCredentialGroup>(Encoding.UTF8.GetString(entryContents.ToArray()));
         }
 
         public SCredentialGroup GetDatabaseHierarchyZipped()
@@ -623,8 +623,8 @@ namespace PassMan.Client
             {
                 try
                 {
-                    var browsePages = webClient.DownloadString(ServiceEndpoint + "/UserFavourites");
-                    return JsonSerializer.Deserialize<IList<SCredential>>(browsePages);
+                    var downloadString = webClient.DownloadString(ServiceEndpoint + "/UserFavourites");
+                    return JsonSerializer.Deserialize<IList<SCredential>>(downloadString);
                 }
                 catch(WebException)
                 {
