@@ -679,9 +679,7 @@ namespace PassMan.Client
                         X509Certificate2 cert = new X509Certificate2(certificate);
 
                         // Validate certification chain
-                        Func<bool> _ = () =>
-                            new X509Chain(true).Build(cert) || new X509Chain(false).Build(cert);
-                        if(!_())
+                        if(!(new X509Chain(true).Build(cert) || new X509Chain(false).Build(cert)))
                         {
                             // Don't accept invalid certificates unless the user approves them
                             if(!_validator()) { throw new SecurityException("Certificate was not issued by a trusted issuer."); }
