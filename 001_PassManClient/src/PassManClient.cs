@@ -364,14 +364,14 @@ namespace PassMan.Client
             }
         }
 
-        private SCredentialGroup GetCredentialGroupFromZip(string manifestName, byte[] zipStreamBytes)
+        private SCredentialGroup GetCredentialGroupFromZip(string entryName, byte[] zipStreamBytes)
         {
             var entryContents = new MemoryStream();
             using (var zipToOpen = new MemoryStream(zipStreamBytes))
             {
                 using (var archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read))
                 {
-                    using (Stream entryStream = archive.GetEntry("testzip").Open())
+                    using (Stream entryStream = archive.GetEntry(entryName).Open())
                     {
                         entryStream.CopyTo(entryContents);
                     }
