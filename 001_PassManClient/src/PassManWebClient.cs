@@ -95,10 +95,10 @@ namespace PassMan.Client {
         // failure.
         HttpWebResponse res = (HttpWebResponse)wex.Response;
 
-        string resJson = null;
+        string errorDescription = null;
  
         // Everything here may fail: a null response, a body that is not JSON, or no
-        // error_description key. Any failure leaves resJson null, and the message falls back
+        // error_description key. Any failure leaves errorDescription null, and the message falls back
         // below.
         try {
           using (var s = res.GetResponseStream()) {
@@ -108,7 +108,7 @@ namespace PassMan.Client {
               // Turns numeric JSON values into strings, so a numeric field in the error body does
               // not stop it from loading as Dictionary<string, string>.
               options.Converters.Add(new LongToStringJsonConverter());
-              resJson = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
+              errorDescription = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
             }
           }
         }
@@ -119,7 +119,7 @@ namespace PassMan.Client {
         this.CheckConnectionRefused(wex);
         // Message order: the server's error_description, then the HTTP status description, then
         // the original exception message when there is no response.
-        throw new WebException(res != null ? (resJson ?? res.StatusDescription) : wex.Message, wex);
+        throw new WebException(res != null ? (errorDescription ?? res.StatusDescription) : wex.Message, wex);
       }
     }
 
@@ -137,7 +137,7 @@ namespace PassMan.Client {
       catch (WebException wex) {
         HttpWebResponse res = (HttpWebResponse)wex.Response;
 
-        string resJson = null;
+        string errorDescription = null;
 
         try {
           using (var s = res.GetResponseStream()) {
@@ -145,14 +145,14 @@ namespace PassMan.Client {
               var json = sr.ReadToEnd();
               var options = new JsonSerializerOptions();
               options.Converters.Add(new LongToStringJsonConverter());
-              resJson = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
+              errorDescription = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
             }
           }
         }
         catch (Exception) { }
 
         this.CheckConnectionRefused(wex);
-        throw new WebException(res != null ? (resJson ?? res.StatusDescription) : wex.Message, wex);
+        throw new WebException(res != null ? (errorDescription ?? res.StatusDescription) : wex.Message, wex);
       }
     }
 
@@ -170,7 +170,7 @@ namespace PassMan.Client {
       catch (WebException wex) {
         HttpWebResponse res = (HttpWebResponse)wex.Response;
 
-        string resJson = null;
+        string errorDescription = null;
 
         try {
           using (var s = res.GetResponseStream()) {
@@ -178,14 +178,14 @@ namespace PassMan.Client {
               var json = sr.ReadToEnd();
               var options = new JsonSerializerOptions();
               options.Converters.Add(new LongToStringJsonConverter());
-              resJson = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
+              errorDescription = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options)["error_description"];
             }
           }
         }
         catch (Exception) { }
 
         this.CheckConnectionRefused(wex);
-        throw new WebException(res != null ? (resJson ?? res.StatusDescription) : wex.Message, wex);
+        throw new WebException(res != null ? (errorDescription ?? res.StatusDescription) : wex.Message, wex);
       }
     }
 
