@@ -128,7 +128,7 @@ namespace PassMan.Client
             SslPolicyErrorsQuery sslValidator = null,
             string clientCertThumbprint = null)
         {
-            sslValidator = sslValidator ?? NullSslValidator;
+            sslValidator = sslValidator ?? DefaultSslValidator;
             PassManClientTransportCertificateValidator.EnableValidator(validator, sslValidator);
             _clientCertThumbprint = clientCertThumbprint;
             ClientIdentifier = clientId;
@@ -153,7 +153,7 @@ namespace PassMan.Client
             }
         }
 
-        static bool NullSslValidator(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        static bool DefaultSslValidator(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             // Chain errors are left to the chain check and the user's approval of untrusted certificates.
             return (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None;
