@@ -392,7 +392,7 @@ namespace PasswordServerPlugin
             ((PwEntryForm)sender).Closing += HandlePwEntryFormClosing;
         }
 
-        private void HandlePwEntryFormClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void HandlePwEntryFormClosing(object sender, CancelEventArgs e)
         {
             PwEntryForm form = (PwEntryForm)sender;
 
@@ -3630,7 +3630,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             return ret == DialogResult.Yes;
         }
 
-        private static bool KeePassSslPolicyErrorsDialog(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain,
+        private static bool KeePassSslPolicyErrorsDialog(object sender, X509Certificate cert, X509Chain chain,
             SslPolicyErrors errors)
         {
             // Any certificate problem is accepted silently when its thumbprint equals the one the
@@ -3660,7 +3660,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             {
                 // Getting the thumbprint can fail; the dialog is then shown without one, and a
                 // null thumbprint can never match the pin.
-                var tempCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
+                var tempCert = new X509Certificate2(cert);
                 certThumbprint = tempCert.Thumbprint;
             }
             catch (Exception) { }
@@ -3720,12 +3720,12 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
         {
             // The database path is only a name. Contents come from the server and are never opened
             // from this path.
-            var filePath = System.Environment.CurrentDirectory + @"\Pleasant Password Server ";
+            var filePath = Environment.CurrentDirectory + @"\Pleasant Password Server ";
 
             CompositeKey masterCompositeKey = new CompositeKey();
             // Every session database gets this same key. ChangeDatabaseKey switches back to it
             // after the offline cache is written or read.
-            byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes("export_password");
+            byte[] passwordBytes = Encoding.UTF8.GetBytes("export_password");
             masterCompositeKey.AddUserKey(new KcpPassword(passwordBytes));
 
             var manager = MainForm.DocumentManager;
@@ -4126,7 +4126,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                     var sequences = (item.Value ?? "").Split(new[] { AutotypeSeparator }, StringSplitOptions.None);
                     foreach (var sequence in sequences)
                     {
-                        pwEntry.AutoType.Add(new KeePassLib.Collections.AutoTypeAssociation(windowName, sequence));
+                        pwEntry.AutoType.Add(new AutoTypeAssociation(windowName, sequence));
                     }
                 }
                 else
