@@ -700,8 +700,6 @@ namespace PasswordServerPlugin
 
         private SOfflinePackage GetCredentialsFromServer()
         {
-            var tmpDatabaseGroup = _pwDb.RootGroup.GetGroups(true);
-
             SOfflinePackage offlinePackage = null;
             string usageComment = null;
 
@@ -1156,7 +1154,7 @@ namespace PasswordServerPlugin
             {
                 return null;
             }
-            var firstSelectedItem = selectedItems[0] as ListViewItem;
+            var firstSelectedItem = selectedItems[0];
             var itemTag = firstSelectedItem.Tag as PwListItem;
             PwEntry pwEntry = itemTag.Entry;
             
@@ -1718,7 +1716,7 @@ namespace PasswordServerPlugin
 
                             try
                             {
-                                var usageComment = (string)null;
+                                string usageComment = null;
                                 if (CheckCommentRequirement(new Guid(entry.Uuid.UuidBytes), CommentActions.MoveEntries))
                                 {
                                     usageComment = getUsageComment();
@@ -1786,7 +1784,7 @@ namespace PasswordServerPlugin
                             var sCredentialGroup = CopyPwGroupToSCredentialGroup(group, e.DestinationGroup);
                             try
                             {
-                                var usageComment = (string)null;
+                                string usageComment = null;
                                 if (CheckCommentRequirement(id, CommentActions.MoveFolders))
                                 {
                                     usageComment = getUsageComment();
@@ -2833,7 +2831,7 @@ namespace PasswordServerPlugin
 
                     try
                     {
-                        var usageComment = (string)null;
+                        string usageComment = null;
                         if (CheckCommentRequirement(id, CommentActions.ModifyFolderNames))
                         {
                             usageComment = getUsageComment();
@@ -2941,8 +2939,7 @@ namespace PasswordServerPlugin
 
         private void HandleBeforeAttachmentShown(object sender, ShowEntryAttachmentArgs e)
         {
-            var uuid = e.Entry.Uuid;
-            var id = new Guid(uuid.UuidBytes);
+            var id = new Guid(e.Entry.Uuid.UuidBytes);
 
             List<SAttachment> attachments = null;
             RestCallWrapper(() =>
@@ -2964,8 +2961,7 @@ namespace PasswordServerPlugin
         {
             foreach (var entry in group.Entries)
             {
-                var uuid = entry.Uuid;
-                var id = new Guid(uuid.UuidBytes);
+                var id = new Guid(entry.Uuid.UuidBytes);
 
                 List<SAttachment> attachments = null;
                 RestCallWrapper(() =>
@@ -3660,8 +3656,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             {
                 // Getting the thumbprint can fail; the dialog is then shown without one, and a
                 // null thumbprint can never match the pin.
-                var tempCert = new X509Certificate2(cert);
-                certThumbprint = tempCert.Thumbprint;
+                certThumbprint = new X509Certificate2(cert).Thumbprint;
             }
             catch (Exception) { }
 
