@@ -706,8 +706,8 @@ namespace PasswordServerPlugin
             //check for commentrequirement for viewing offline
             if (CheckCommentRequirement(new Guid(_pwDb.RootGroup.Uuid.UuidBytes), CommentActions.ViewOffline))
             {
-                usageComment = getUsageComment();
-                // getUsageComment returns "" on Cancel. An empty comment therefore cancels the
+                usageComment = GetUsageComment();
+                // GetUsageComment returns "" on Cancel. An empty comment therefore cancels the
                 // offline sync after the passwords have been blanked.
                 if (usageComment == "")
                 {
@@ -1719,7 +1719,7 @@ namespace PasswordServerPlugin
                                 string usageComment = null;
                                 if (CheckCommentRequirement(new Guid(entry.Uuid.UuidBytes), CommentActions.MoveEntries))
                                 {
-                                    usageComment = getUsageComment();
+                                    usageComment = GetUsageComment();
                                     if (usageComment == "")
                                     {
                                         log.Debug("User cannot move entries submitting a usage comment.");
@@ -1787,7 +1787,7 @@ namespace PasswordServerPlugin
                                 string usageComment = null;
                                 if (CheckCommentRequirement(id, CommentActions.MoveFolders))
                                 {
-                                    usageComment = getUsageComment();
+                                    usageComment = GetUsageComment();
                                     if (usageComment == "")
                                     {
                                         log.Debug("User cannot move folders without submitting a usage comment.");
@@ -2034,7 +2034,7 @@ namespace PasswordServerPlugin
                 string usageComment = null;
                 if (CheckCommentRequirement(new Guid(entry.Uuid.UuidBytes), CommentActions.ModifyEntries))
                 {
-                    usageComment = getUsageComment();
+                    usageComment = GetUsageComment();
                 }
 
                 ValidateServerAttachments(sAttachments);
@@ -2107,7 +2107,7 @@ namespace PasswordServerPlugin
         /// <summary>
         /// prompts the user for their usage comment before updating their credentials
         /// </summary>
-        private string getUsageComment()
+        private string GetUsageComment()
         {
             UsageCommentForm commentForm = new UsageCommentForm();
             commentForm.ShowDialog();
@@ -2204,7 +2204,7 @@ namespace PasswordServerPlugin
                     {
                         if (CheckCommentRequirement(entryId, CommentActions.ViewEntryPassword))
                         {
-                            var usageComment = getUsageComment();
+                            var usageComment = GetUsageComment();
                             DebugPrint("UsageComment: " + usageComment);
 
                             if (usageComment == "")
@@ -2834,7 +2834,7 @@ namespace PasswordServerPlugin
                         string usageComment = null;
                         if (CheckCommentRequirement(id, CommentActions.ModifyFolderNames))
                         {
-                            usageComment = getUsageComment();
+                            usageComment = GetUsageComment();
                         }
 
                         log.Info("Updating Modified group: " + e.ChangeType.ToString());
@@ -4773,7 +4773,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
 
         private void HandlePassManAuthException(Action action, PassManAuthException passManAuthException)
         {
-            if (isActionConnectToServer(action))
+            if (IsActionConnectToServer(action))
             {
                 log.Debug("PassManAuthException caught attempting to lock the workspace.");
                 DebugPrint("PassManAuthException caught attempting to lock the workspace.");
@@ -4797,7 +4797,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
 
             // Without a usable cache, a connection loss outside login quits KeePass. With a cache
             // it switches to offline, and it also quits if the user declines.
-            if (!CanLoginOffline(out _) && !isActionConnectToServer(action))
+            if (!CanLoginOffline(out _) && !IsActionConnectToServer(action))
             {
                 MainForm.ExitApplication();
             }
@@ -4888,7 +4888,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             return actionName;
         }
 
-        private static bool isActionConnectToServer(Action action)
+        private static bool IsActionConnectToServer(Action action)
         {
             string actionName;
             try
