@@ -1001,9 +1001,9 @@ namespace PasswordServerPlugin
                 {
                     errorMessage = "Could not open cache.  Please make sure your username and password are correct.";
                 }
-                var e = string.Format("User {0} cannot login offline:\n{1}", _userName, errorMessage);
-                MessageBox.Show(e);
-                log.Debug(e);
+                var message = string.Format("User {0} cannot login offline:\n{1}", _userName, errorMessage);
+                MessageBox.Show(message);
+                log.Debug(message);
             }
             log.Debug("Finished connecting offline, cache loaded.");
             DebugPrint("Finished connecting offline.");
@@ -1147,8 +1147,8 @@ namespace PasswordServerPlugin
         {
             // When the selected entry is not in the map, FirstOrDefault gives a pair whose key is
             // Guid.Empty. The caller then receives a value, not null.
-            var items = ((sender as ToolStripMenuItem).Owner as ContextMenuStrip).SourceControl as CustomListViewEx;
-            var selectedItems = items.SelectedItems;
+            var listView = ((sender as ToolStripMenuItem).Owner as ContextMenuStrip).SourceControl as CustomListViewEx;
+            var selectedItems = listView.SelectedItems;
             // Links and favourites act only on a single selected entry.
             if (selectedItems.Count != 1)
             {
@@ -1165,13 +1165,13 @@ namespace PasswordServerPlugin
 
         private Guid? GetSelectedGroupId()
         {
-            var site = MainForm.GetSelectedGroup();
-            if (site == null)
+            var selectedGroup = MainForm.GetSelectedGroup();
+            if (selectedGroup == null)
             {
                 return null;
             }
 
-            var matchingPair = _guidToGroupMapping.FirstOrDefault(pw => pw.Value.Uuid == site.Uuid);
+            var matchingPair = _guidToGroupMapping.FirstOrDefault(pw => pw.Value.Uuid == selectedGroup.Uuid);
 
             return matchingPair.Key;
         }
@@ -1626,10 +1626,10 @@ namespace PasswordServerPlugin
 
                         _guidToGroupMapping.Add(groupId, pwGroup);
                         var pgPermissions = GetItemMetaInformation(new Guid(parentGroup.Uuid.UuidBytes));
-                        Dictionary<string, bool> pgGPermissions = CreateItemMetaInformation(new Guid(pwGroup.Uuid.UuidBytes));
+                        Dictionary<string, bool> groupPermissions = CreateItemMetaInformation(new Guid(pwGroup.Uuid.UuidBytes));
                         foreach (var i in pgPermissions)
                         {
-                            pgGPermissions.Add(i.Key, i.Value);
+                            groupPermissions.Add(i.Key, i.Value);
                         }
                     });
                 }
@@ -2230,13 +2230,13 @@ namespace PasswordServerPlugin
 
                         // An entry seen here without meta information still gets a record, so the
                         // PasswordRetrieved flag always has somewhere to be stored.
-                        var pgPermissions = GetItemMetaInformation(entryId) ?? CreateItemMetaInformation(entryId);
+                        var entryPermissions = GetItemMetaInformation(entryId) ?? CreateItemMetaInformation(entryId);
 
-                        if (!pgPermissions.ContainsKey(PasswordRetrieved))
+                        if (!entryPermissions.ContainsKey(PasswordRetrieved))
                         {
                             // This flag is what later allows CopyPwEntryToSCredential to send the
                             // password back on save.
-                            pgPermissions.Add(PasswordRetrieved, value: true);
+                            entryPermissions.Add(PasswordRetrieved, value: true);
                         }
                     }
                     catch (WebException ex)
@@ -2642,11 +2642,11 @@ namespace PasswordServerPlugin
                         DebugPrint("Group Added " + group.Name + " " + groupId + " oldGuid=" + childGuid);
                     }
 
-                    var gmI = CreateItemMetaInformation(groupId);
+                    var groupMetaInfo = CreateItemMetaInformation(groupId);
                     var pgPermissions = GetItemMetaInformation(new Guid(e.Parent.Uuid.UuidBytes));
                     foreach (var i in pgPermissions)
                     {
-                        gmI.Add(i.Key, i.Value);
+                        groupMetaInfo.Add(i.Key, i.Value);
                     }
 
                     if (group.Entries.UCount > 0)
@@ -3434,12 +3434,12 @@ namespace PasswordServerPlugin
             // No server name in memory means this is the first login of the process, so the saved
             // config supplies user, server and certificate settings, and the server field is
             // editable.
-            var newConfig = string.IsNullOrEmpty(_serverName);
+            var isNewConfig = string.IsNullOrEmpty(_serverName);
             var existingConfig = PasswordServerClientConfiguration.Load();
             var previousOfflineMode = _offlineMode;
             var cachedKeepassDbIsValid = _fileManager.TryValidateCachedKeepassDb();
 
-            if (newConfig)
+            if (isNewConfig)
             {
                 _userName = existingConfig.UserName;
                 _serverName = existingConfig.PasswordServer;
@@ -3462,8 +3462,8 @@ namespace PasswordServerPlugin
                         Server = _serverName,
                         UserName = _userName,
                         ClientCertificateThumbprint = existingConfig.ClientCertThumbprint,
-                        IsServerEditable = newConfig,
-                        IsAdvancedOptionsVisible = newConfig,
+                        IsServerEditable = isNewConfig,
+                        IsAdvancedOptionsVisible = isNewConfig,
                         IsWorkOfflineVisible = _isOfflinePermitted & cachedKeepassDbIsValid,
                         HelpUrl = "https://help.example/info/password-server/user-access-basics/keepass-desktop-client/"
                     };
@@ -3475,7 +3475,7 @@ namespace PasswordServerPlugin
                     {
                         // A first-time setup with no known server cannot continue, so cancelling
                         // quits KeePass. With a known server it only returns false.
-                        if (newConfig)
+                        if (isNewConfig)
                         {
                             MainForm.ExitApplication();
                         }
@@ -4085,8 +4085,8 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 }
                 else if (item.Key == "CustomIconId")
                 {
-                    var suuid = new Guid(item.Value);
-                    pwEntry.CustomIconUuid = new PwUuid(suuid.ToByteArray());
+                    var customIconId = new Guid(item.Value);
+                    pwEntry.CustomIconUuid = new PwUuid(customIconId.ToByteArray());
                 }
                 else if (item.Key == "ForegroundColor")
                 {
@@ -4239,13 +4239,13 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             pwGroup.Name = group.Name ?? "";
             pwGroup.Uuid = new PwUuid(group.Id.ToByteArray());
 
-            var gI = CreateItemMetaInformation(group.Id);
+            var groupMetaInfo = CreateItemMetaInformation(group.Id);
             if (group.CommentPrompts == null)
             {
                 group.CommentPrompts = new SCommentPrompt();
             }
 
-            gI.Add(HasModifyEntriesAccess, group.HasModifyEntriesAccess);
+            groupMetaInfo.Add(HasModifyEntriesAccess, group.HasModifyEntriesAccess);
 
             // When CustomUserFields is null, only name, id and permissions are applied. Notes,
             // dates, icons and auto-type stay as they were.
@@ -4288,8 +4288,8 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 }
                 else if (item.Key == "CustomIconId")
                 {
-                    var pguuid = new Guid(item.Value);
-                    pwGroup.CustomIconUuid = new PwUuid(pguuid.ToByteArray());
+                    var customIconId = new Guid(item.Value);
+                    pwGroup.CustomIconUuid = new PwUuid(customIconId.ToByteArray());
                 }
                 else if (pwGroup == _rootGroup && item.Key.StartsWith("CustomIcon:"))
                 {
@@ -4374,9 +4374,9 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             // parse fieldKey: CustomIcon:guid
             var prefixLength = "CustomIcon:".Length;
             var guidString = fieldKey.Substring(prefixLength);
-            var server_icon_uuid = new Guid(guidString);
+            var serverIconId = new Guid(guidString);
 
-            var uuid = new PwUuid(server_icon_uuid.ToByteArray());
+            var uuid = new PwUuid(serverIconId.ToByteArray());
             var existingCustomIcon = _pwDb.CustomIcons.Find(ci => ci.Uuid.Equals(uuid));
             if (existingCustomIcon != null)
             {
@@ -4388,11 +4388,11 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                     return;
                 }
                 _pwDb.CustomIcons.Remove(existingCustomIcon);
-                existingCustomIcon = new PwCustomIcon(new PwUuid(server_icon_uuid.ToByteArray()), fieldValue);
+                existingCustomIcon = new PwCustomIcon(new PwUuid(serverIconId.ToByteArray()), fieldValue);
                 _pwDb.CustomIcons.Add(existingCustomIcon);
                 return;
             }
-            existingCustomIcon = new PwCustomIcon(new PwUuid(server_icon_uuid.ToByteArray()), fieldValue);
+            existingCustomIcon = new PwCustomIcon(new PwUuid(serverIconId.ToByteArray()), fieldValue);
             _pwDb.CustomIcons.Add(existingCustomIcon);
         }
 
@@ -4623,11 +4623,11 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
         /// <returns>The new meta information dictionary.</returns>
         private Dictionary<string, bool> CreateItemMetaInformation(Guid id)
         {
-            var iMi = new Dictionary<string, bool>();
+            var metaInfo = new Dictionary<string, bool>();
             // Dictionary.Add throws if the id already has meta information, so callers remove the
             // old record first, as CopySCredentialToPwEntry does.
-            _itemMetaInformation.Add(id, iMi);
-            return iMi;
+            _itemMetaInformation.Add(id, metaInfo);
+            return metaInfo;
         }
         /// <summary>
         /// Get the PasswordServer permissions dictionary for the credential.
@@ -4653,13 +4653,13 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
         {
             // No meta information, or no such key, returns the default. With the default of true,
             // items unknown to the server are treated as permitted.
-            var pI = GetItemMetaInformation(credentialId);
-            if (pI == null)
+            var metaInfo = GetItemMetaInformation(credentialId);
+            if (metaInfo == null)
             {
                 return defaultPermission;
             }
 
-            if (pI.TryGetValue(permissionName, out var permission))
+            if (metaInfo.TryGetValue(permissionName, out var permission))
             {
                 return permission;
             }
@@ -4822,19 +4822,19 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             {
                 try
                 {
-                    var errorResonse = (HttpWebResponse)((WebException)exception.InnerException).Response;
-                    if (errorResonse == null)
+                    var errorResponse = (HttpWebResponse)((WebException)exception.InnerException).Response;
+                    if (errorResponse == null)
                     {
                         log.ErrorException("Could not complete request", exception.InnerException);
                         MessageBox.Show("There was an error completing the request.  Please refer to your KeePass Logs for more information.");
                     }
-                    else if (errorResonse.StatusCode == HttpStatusCode.Conflict &&
-                             "incompatible_version".Equals(errorResonse.Headers.Get("X-Pleasant-Client-Conflict")))
+                    else if (errorResponse.StatusCode == HttpStatusCode.Conflict &&
+                             "incompatible_version".Equals(errorResponse.Headers.Get("X-Pleasant-Client-Conflict")))
                     {
                         MessageBox.Show("The version of Pleasant Password Server is incompatible with this version of KeePass for Pleasant Password Server. Please upgrade to the newest version of Pleasant Password Server.");
                         MainForm.ExitApplication();
                     }
-                    else if (errorResonse.StatusCode == HttpStatusCode.Unauthorized)
+                    else if (errorResponse.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         // The token is dropped so the next call has to authenticate again. Only
                         // the first execution reports this as retryable.
