@@ -4729,7 +4729,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
         }
 
         /// <summary>
-        /// The PasswordServer.Client.PassManClient throws several exceptions that need to be handled.  This wrapper executes and handles all those cases.
+        /// The PassMan.Client.PassManClient throws several exceptions that need to be handled.  This wrapper executes and handles all those cases.
         /// </summary>
         private void RestCallWrapper(Action action, ExceptionHandlerType exceptionHandler = null)
         {
