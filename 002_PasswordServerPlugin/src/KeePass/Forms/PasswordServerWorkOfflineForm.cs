@@ -14,7 +14,7 @@ namespace KeePass.Forms
   /// </summary>
   public class PasswordServerWorkOfflineForm : Form
   {
-    private System.ComponentModel.IContainer components = (System.ComponentModel.IContainer) null;
+    private System.ComponentModel.IContainer components = null;
     private TextBox txtUserName;
     private Label label1;
     private Label lblServer;
@@ -34,7 +34,7 @@ namespace KeePass.Forms
       m_psSelect = ProtectedString.Empty;
       InitializeComponent();
       SecureTextBoxEx.InitEx(ref txtPassword);
-      Shown += new System.EventHandler(PostLoadHandler);
+      Shown += new EventHandler(PostLoadHandler);
     }
 
     private ProtectedString m_psSelect;
