@@ -31,13 +31,13 @@ namespace KeePass.Forms
     public PasswordServerWorkOfflineForm()
     {
       // Starts empty, so Password returns an empty string if the dialog is cancelled.
-      m_psSelect = ProtectedString.Empty;
+      m_psPassword = ProtectedString.Empty;
       InitializeComponent();
       SecureTextBoxEx.InitEx(ref txtPassword);
       Shown += new EventHandler(PostLoadHandler);
     }
 
-    private ProtectedString m_psSelect;
+    private ProtectedString m_psPassword;
 
     /// <summary>
     /// Runs on Shown, after Load has selected the user name, so a prefilled user name moves focus
@@ -72,7 +72,7 @@ namespace KeePass.Forms
       }
 
       byte[] password = txtPassword.TextEx.ReadUtf8();
-      m_psSelect = new ProtectedString(true, password);
+      m_psPassword = new ProtectedString(true, password);
       // Zeroes the plaintext buffer so the bytes do not linger in this array.
       Array.Clear(password, 0, password.Length);
       DialogResult = DialogResult.OK;
@@ -124,7 +124,7 @@ namespace KeePass.Forms
       set { txtUserName.Text = value; }
     }
 
-    public string Password => m_psSelect.ReadString();
+    public string Password => m_psPassword.ReadString();
 
     public string Server
     {
@@ -165,13 +165,13 @@ namespace KeePass.Forms
         }
     }
 
-    private void PasswordServerLoginForm_FormClosed(object sender, FormClosedEventArgs e)
+    private void PasswordServerWorkOfflineForm_FormClosed(object sender, FormClosedEventArgs e)
     {
       // Pairs with AddWindow in Load. Both must stay so the registration is released on close.
       GlobalWindowManager.RemoveWindow(this);
     }
 
-    private void PasswordServerLoginForm_Load(object sender, EventArgs e)
+    private void PasswordServerWorkOfflineForm_Load(object sender, EventArgs e)
     {
       GlobalWindowManager.AddWindow(this);
       txtUserName.Select();
@@ -350,8 +350,8 @@ namespace KeePass.Forms
             Text = "Work Offline";
             TopMost = true;
             FormClosed +=
-                new FormClosedEventHandler(this.PasswordServerLoginForm_FormClosed);
-            Load += new EventHandler(this.PasswordServerLoginForm_Load);
+                new FormClosedEventHandler(this.PasswordServerWorkOfflineForm_FormClosed);
+            Load += new EventHandler(this.PasswordServerWorkOfflineForm_Load);
             ((System.ComponentModel.ISupportInitialize)pictureBox1)
                 .EndInit();
             ResumeLayout(false);
