@@ -490,8 +490,8 @@ namespace PasswordServerPlugin
 
     private void txtServer_KeyPress(object sender, KeyPressEventArgs e)
     {
-      // 13 is the Enter key. Setting Handled stops the character from reaching the text box.
-      if (e.KeyChar == 13 /*RETURN*/)
+      // Setting Handled stops the character from reaching the text box.
+      if (e.KeyChar == (char)Keys.Return)
       {
         BeginLogin();
         e.Handled = true;

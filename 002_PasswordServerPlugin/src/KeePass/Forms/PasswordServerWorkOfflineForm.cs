@@ -183,7 +183,7 @@ namespace KeePass.Forms
     /// </summary>
     private void txtUserName_KeyPress(object sender, KeyPressEventArgs e)
     {
-      if (e.KeyChar == char.ConvertFromUtf32(13)[0])
+      if (e.KeyChar == (char)Keys.Return)
       {
         btnWorkOffline_Click(this, null);
         e.Handled = true;
@@ -192,7 +192,7 @@ namespace KeePass.Forms
 
     private void txtPassword_KeyPress(object sender, KeyPressEventArgs e)
     {
-      if (e.KeyChar == char.ConvertFromUtf32(13)[0])
+      if (e.KeyChar == (char)Keys.Return)
       {
         btnWorkOffline_Click(this, null);
         e.Handled = true;
@@ -201,7 +201,7 @@ namespace KeePass.Forms
 
     private void txtServer_KeyPress(object sender, KeyPressEventArgs e)
     {
-      if (e.KeyChar == char.ConvertFromUtf32(13)[0])
+      if (e.KeyChar == (char)Keys.Return)
       {
         btnWorkOffline_Click(this, null);
         e.Handled = true;
@@ -210,7 +210,7 @@ namespace KeePass.Forms
 
     private void txtConfirmPassword_KeyPress(object sender, KeyPressEventArgs e)
     {
-      if (e.KeyChar == char.ConvertFromUtf32(13)[0])
+      if (e.KeyChar == (char)Keys.Return)
       {
         btnWorkOffline_Click(this, null);
         e.Handled = true;
