@@ -57,20 +57,20 @@ namespace PasswordServerPlugin
         relativeBrowserPath = "ThirdParty\\" + WebView2DirectoryBase + bitness;
 
         // If you put the SDK's cache at the Current Directory when WebView2 is deployed with a WebView2 Runtime App, access to this folder may be denied.
-        var aLocalAppFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+        var userDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         
         // The browser user data folder goes under the roaming ApplicationData folder rather than
         // the working directory. Single sign-on lets the embedded browser use the Windows account
         // for servers that accept it.
-        var aNewEnv = await CoreWebView2Environment.CreateAsync(
+        var environment = await CoreWebView2Environment.CreateAsync(
             relativeBrowserPath,
-            aLocalAppFolder,
+            userDataFolder,
             new CoreWebView2EnvironmentOptions(null, null, null, false, null)
             {
               AllowSingleSignOnUsingOSPrimaryAccount = true
             });
 
-        await webView21.EnsureCoreWebView2Async(aNewEnv);
+        await webView21.EnsureCoreWebView2Async(environment);
 
         webView21.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
       }
@@ -92,7 +92,7 @@ namespace PasswordServerPlugin
     }
 
     /// <summary>
-    /// Initializes a new instance of the PasswordServerLoginForm class.
+    /// Initializes a new instance of the PasswordServerBrowserLoginForm class.
     /// </summary>
     public PasswordServerBrowserLoginForm(PassManClient client)
     {
@@ -260,8 +260,7 @@ namespace PasswordServerPlugin
       lblInstructions.Hide();
 
       // Set server URL
-      var serverUrl = ComposeServerUri();
-      Client.ServerUrl = serverUrl;
+      Client.ServerUrl = ComposeServerUri();
 
       // Create authorize Url
       _state = Guid.NewGuid().ToString("N");
@@ -295,7 +294,7 @@ namespace PasswordServerPlugin
             // existed yet.
             webView21.CoreWebView2.RemoveWebResourceRequestedFilter(requestFilter, CoreWebView2WebResourceContext.All);
         }
-        catch (System.ArgumentException)
+        catch (ArgumentException)
         {
             log.Trace($"PasswordServerLoginForm.webView21: no existing requested filter for {requestFilterUri}");
             // No existing filter if ArgumentException thrown
@@ -543,8 +542,7 @@ namespace PasswordServerPlugin
           log.Debug("WebView_Navigated: non-success during callback to kp4pps. Uri (" + webView21.CoreWebView2.Source+ ") Ignoring http status error");
           List <CoreWebView2Cookie> cookielist = await webView21.CoreWebView2.CookieManager.GetCookiesAsync(Client.ServerUrl);
           // Cookies are joined as "name=value;name=value". An empty list gives an empty string.
-          string cookiestring = string.Join(";", cookielist.Select(c => c.Name + '=' + c.Value).ToList());
-          BrowserCookies = cookiestring;
+          BrowserCookies = string.Join(";", cookielist.Select(c => c.Name + '=' + c.Value).ToList());
         }
         else
         {
