@@ -19,7 +19,7 @@ namespace PasswordServerPlugin
 
         [Obsolete("Use _newUserDataPath instead")]
         private readonly string _userDataPath;
-        [Obsolete("Use _dbCachePath instead")]
+        [Obsolete("Use _newDbCachePath instead")]
         private readonly string _dbCachePath;
         private readonly string _newUserDataPath;
         private readonly string _newDbCachePath;
