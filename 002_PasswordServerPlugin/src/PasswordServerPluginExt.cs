@@ -4436,11 +4436,11 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 // It would not protect the underlying field from the scenario opening the entry while in online mode, and then disconnecting.  
                 // For instance, all of the fields that are supposed to be cleared -- the password field -- Are Actually cleared. 
 
-                KeePass.Program.MainForm.MakeEntryFormsReadOnly = true;
+                MainForm.MakeEntryFormsReadOnly = true;
                 return;
             }
 
-            PwEntry pwEntry = KeePass.Program.MainForm.GetSelectedEntry(false);
+            PwEntry pwEntry = MainForm.GetSelectedEntry(false);
             if (pwEntry == null)
                 return;
             var entryId = new Guid(pwEntry.Uuid.UuidBytes);
@@ -4471,7 +4471,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             // The entry is loaded for display but the form is locked when the user may not modify
             // it or may not see its password.
             if (!CheckPermission(entryId, HasModifyEntriesAccess) || !CheckViewEntryPasswordPermission(pwEntry.CustomData))
-                KeePass.Program.MainForm.MakeEntryFormsReadOnly = true;
+                MainForm.MakeEntryFormsReadOnly = true;
         }
 
         private void HandlePostEntryEdit(object sender, EventArgs e)
@@ -4480,7 +4480,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 return; 
             OnlineAttachmentCache = null;
             _startOfLastEntryEdit = null;
-            KeePass.Program.MainForm.MakeEntryFormsReadOnly = false;
+            MainForm.MakeEntryFormsReadOnly = false;
         }
 
         private void HandlePreEntryAdd(object sender, EventArgs e)
@@ -4490,7 +4490,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 return;
             }
 
-            var parentGroup = KeePass.Program.MainForm.GetSelectedGroup();
+            var parentGroup = MainForm.GetSelectedGroup();
             if (parentGroup == null)
             {
                 return;
@@ -4523,7 +4523,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             }
 
             // The add form stays blocked until HandlePostEntryAdd sets the flag back to true.
-            KeePass.Program.MainForm.DisplayAddEntryForm = false;
+            MainForm.DisplayAddEntryForm = false;
 
             MessageBox.Show(
                 string.Format(
@@ -4538,7 +4538,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 return;
             }
 
-            KeePass.Program.MainForm.DisplayAddEntryForm = true;
+            MainForm.DisplayAddEntryForm = true;
         }
 
         private void HandlePreGroupEdit(object sender, EventArgs e)
@@ -4546,13 +4546,13 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             // don't update database if working offline.
             if (_offlineMode)
             {
-                KeePass.Program.MainForm.MakeGroupFormsReadOnly = true;
+                MainForm.MakeGroupFormsReadOnly = true;
             }
         }
 
         private void HandlePostGroupEdit(object sender, EventArgs e)
         {
-            KeePass.Program.MainForm.MakeGroupFormsReadOnly = false;
+            MainForm.MakeGroupFormsReadOnly = false;
         }
 
         private void HandlePreGroupAdd(object sender, EventArgs e)
@@ -4562,7 +4562,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 return;
             }
 
-            var parentGroup = KeePass.Program.MainForm.GetSelectedGroup();
+            var parentGroup = MainForm.GetSelectedGroup();
             if (parentGroup == null)
             {
                 return;
@@ -4595,7 +4595,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
             }
 
             // The add form stays blocked until HandlePostGroupAdd sets the flag back to true.
-            KeePass.Program.MainForm.DisplayAddGroupForm = false;
+            MainForm.DisplayAddGroupForm = false;
 
             MessageBox.Show(
                 string.Format(
@@ -4610,7 +4610,7 @@ Do you want to trust this server?", "Trust Warning", MessageBoxButtons.YesNo);
                 return;
             }
 
-            KeePass.Program.MainForm.DisplayAddGroupForm = true;
+            MainForm.DisplayAddGroupForm = true;
         }
         #endregion
 
