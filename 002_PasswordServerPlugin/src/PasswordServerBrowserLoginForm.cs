@@ -405,7 +405,7 @@ namespace PasswordServerPlugin
     {
       // Every IPC event reaches this handler, and only the "kp4pps" event carries the auth
       // callback.
-      if (!e.Name.Equals("kp4pps")) return;
+      if (!e.Name.Equals(PasswordServerPluginExt.IpcEventName)) return;
 
       var uri = new Uri(e.Args[IpcEventAuthArg]);
       var queryParameter = HttpUtility.ParseQueryString(uri.Query);
