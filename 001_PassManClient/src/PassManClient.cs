@@ -51,7 +51,7 @@ namespace PassMan.Client
 	        }
         }
 
-        #region Test Code
+        #region Client Identity
 
         public string ClientIdentifier { get; set; }
 
