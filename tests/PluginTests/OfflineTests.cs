@@ -141,8 +141,7 @@ namespace PluginTests
             Ui(() => login.Close());
             WaitUntil(() => !IsOpen("PasswordServerBrowserLoginForm"), "the login form to close");
             // The form hides before its dialog returns, so wait until Connect... has put the plug-in back offline.
-            var plugin = ((System.Collections.IList)typeof(KeePass.Program).GetField("s_lPlugins", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[0];
-            WaitUntil(() => Ui(() => (bool)typeof(PasswordServerPluginExt).GetField("_offlineMode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin)), "offline mode again");
+            WaitUntil(() => Ui(() => (bool)typeof(PasswordServerPluginExt).GetField("_offlineMode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin)), "offline mode again");
             Post(() => Item(ServerMenu, "Go To Admin Website...").PerformClick());
             Assert.Equal("The administration website cannot be accessed while in offline mode.", AnswerMessageBox());
             Reconnect();

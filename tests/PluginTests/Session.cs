@@ -122,6 +122,9 @@ namespace PluginTests
 
         public static MainForm Main => KeePass.Program.MainForm;
 
+        /// <summary>The plug-in instance the host loaded.</summary>
+        public static object Plugin => ((System.Collections.IList)typeof(KeePass.Program).GetField("s_lPlugins", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[0];
+
         /// <summary>Runs on the UI thread and waits for the result.</summary>
         public T Ui<T>(Func<T> f) => (T)_marshal.Invoke(f);
 

@@ -149,8 +149,7 @@ namespace PluginTests
         /// <summary>The length of the plug-in client's access and refresh tokens together (0 when dropped).</summary>
         private int TokenLength()
         {
-            var plugin = ((System.Collections.IList)typeof(KeePass.Program).GetField("s_lPlugins", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[0];
-            var client = plugin.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            var client = Plugin.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
             return Ui(() => new[] { "_accessToken", "_refreshToken" }.Sum(f => ((SecureString)typeof(PassManClient).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).Length));
         }
 
